@@ -30,4 +30,5 @@ internal sealed class KeyReferenceRecord
     /// Null while the reference is still held; set once the reference is released.
     /// </summary>
     public DateTimeOffset? ReleasedAtUtc { get; set; }
+    public long RecordVersion { get; set; }
 }

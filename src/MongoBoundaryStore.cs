@@ -314,7 +314,7 @@ internal sealed class MongoBoundaryStore : BoundaryStoreBase
             ScopeKey = scopeKey,
             KeyId = keyId,
             KeyVersion = version,
-            ProfileId = KekProfile.StandardV1.ProfileId,
+            ProfileId = PkbWrap1.ProfileId,
             State = KeyLifecycleState.Active.ToString(),
             RecordVersion = 1,
             CreatedAtUtc = nowUtc
@@ -665,12 +665,12 @@ internal sealed class MongoBoundaryStore : BoundaryStoreBase
             RewrapId = rewrapId,
             OperationId = opId,
             SourceKeyId = sourceKeyId,
-            SourceVersion = sourceVersion,
+            SourceKeyVersion = sourceVersion,
             TargetKeyId = targetKeyId,
-            TargetVersion = targetVersion,
+            TargetKeyVersion = targetVersion,
             ObjectVersion = objectVersion,
             State = "Pending",
-            CreatedAtUtc = DateTimeOffset.UtcNow
+            StartedAtUtc = DateTimeOffset.UtcNow
         };
         await _rewraps.InsertOneAsync(record, cancellationToken: ct);
         return record;
@@ -708,7 +708,7 @@ internal sealed class MongoBoundaryStore : BoundaryStoreBase
             Active = true,
             // explicit: DB default is not guaranteed
             RecordVersion = DateTimeOffset.UtcNow.UtcTicks,
-            CreatedAtUtc = DateTimeOffset.UtcNow
+            RegisteredAtUtc = DateTimeOffset.UtcNow
         };
         var existing = await _references.Find(
             Builders<KeyReferenceRecord>.Filter.Eq(x => x.Id, refId)).FirstOrDefaultAsync(ct);

@@ -15,7 +15,8 @@ public enum PayloadKeyPhase
     Commit = 3,
     Audit = 4,
     Release = 5,
-    Recover = 6
+    Recover = 6,
+    AtomicValidation = 7
 }
 
 /// <summary>

@@ -154,7 +154,7 @@ public sealed record PhaseRequest(PayloadKeyPhase Phase, string Audience, string
         // binding.
         _ = Scope is null || Targets is null || OperationId?.Length != 32 || PhaseNonce?.Length != 32 ||
             ArgsDigest?.Length != 32 || StateRevision is < 0L ||
-            (InvocationBinding is null ? Phase != PayloadKeyPhase.Discovery : InvocationBinding.Length != 32) ||
+            (InvocationBinding is null ? Phase != PayloadKeyPhase.Discover : InvocationBinding.Length != 32) ||
             PendingId is not null && PendingId.Length != 32 ||
             ExpectedDigest is not null && ExpectedDigest.Length != 32
             ? throw new PayloadKeyDeniedException()

@@ -231,6 +231,7 @@ internal static class PkbCanonicalCbor
     internal enum ValueKind
     {
         Integer,
+        UnsignedInteger = Integer,
         ByteString,
         TextString,
         Array,

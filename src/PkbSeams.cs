@@ -33,7 +33,7 @@ public enum KeyLifecycleState
     /// Declaration order sets the numeric values, so reordering changes any persisted integer
     /// state.
     /// </summary>
-    Provisioning, Active, Superseded, Retained, Revoked, Destroyed
+    Provisioning, Active, Superseded, Retained, Revoked, Destroyed, Quarantined
 }
 
 /// <summary>Operation identifiers from PKB Section 9.9.</summary>
