@@ -108,9 +108,15 @@ internal sealed class MongoAuditSink : IPayloadKeyAuditSink
             // serialises appends only within this instance; the unique seq index is what rejects a
             // second writer picking the same number.
             var seq = await NextSeqAsync(ct).ConfigureAwait(false);
-            var scopeText = record.Scope is null ? string.Empty : MongoBoundaryStore.ScopeKeyOf(record.Scope);
-            // The hash covers the raw record fields, not the sanitized ones, so a field longer
-            // than 512 characters is stored truncated while its hash reflects the full text.
+            // The hash covers the fields as stored (each cut by Sanitize), so VerifyChainAsync,
+            // which rebuilds the hash from the stored fields, gets the same preimage.
+            record = record with
+            {
+                Operation = Sanitize(record.Operation), KeyId = Sanitize(record.KeyId), Result = Sanitize(record.Result),
+                Reason = Sanitize(record.Reason), ActorRef = Sanitize(record.ActorRef),
+                ApprovalOrChangeRef = Sanitize(record.ApprovalOrChangeRef), CorrelationId = Sanitize(record.CorrelationId),
+            };
+            var scopeText = Sanitize(record.Scope is null ? string.Empty : MongoBoundaryStore.ScopeKeyOf(record.Scope));
             var entryHash = SealHash(ComputeHash(prevHash, seq, record, scopeText));
 
             var doc = new BsonDocument
