@@ -239,20 +239,15 @@ public sealed class MongoStandInServer : IDisposable
         int inserted = 0;
         foreach (BsonDocument document in command["documents"].AsBsonArray.Cast<BsonDocument>())
         {
-            if (!document.Contains("_id"))
-            {
-                document.InsertAt(0, new BsonElement("_id", ObjectId.GenerateNewId()));
-            }
             try
             {
-                CheckUnique(collection, documents, document, replacing: null);
+                Add(collection, documents, document);
             }
             catch (CommandError error)
             {
-                writeErrors.Add(new BsonDocument { { "index", inserted }, { "code", error.Code }, { "errmsg", error.Message } });
+                writeErrors.Add(WriteError(inserted, error));
                 break;
             }
-            documents.Add(document);
             inserted++;
         }
         return WriteResult(inserted, writeErrors);
@@ -293,9 +288,7 @@ public sealed class MongoStandInServer : IDisposable
                 }
                 foreach (BsonDocument target in targets)
                 {
-                    BsonDocument changed = Apply(target, update, inserting: false);
-                    CheckUnique(collection, documents, changed, replacing: target);
-                    documents[documents.IndexOf(target)] = changed;
+                    BsonDocument changed = Modify(collection, documents, target, update);
                     matched++;
                     modified += changed.Equals(target) ? 0 : 1;
                 }
@@ -309,7 +302,7 @@ public sealed class MongoStandInServer : IDisposable
         }
         catch (CommandError error)
         {
-            writeErrors.Add(new BsonDocument { { "index", index }, { "code", error.Code }, { "errmsg", error.Message } });
+            writeErrors.Add(WriteError(index, error));
         }
         BsonDocument result = WriteResult(matched, writeErrors);
         result["nModified"] = modified;
@@ -332,9 +325,7 @@ public sealed class MongoStandInServer : IDisposable
         BsonValue value;
         if (target is not null)
         {
-            BsonDocument changed = Apply(target, update, inserting: false);
-            CheckUnique(collection, documents, changed, replacing: target);
-            documents[documents.IndexOf(target)] = changed;
+            BsonDocument changed = Modify(collection, documents, target, update);
             value = returnNew ? changed : target;
         }
         else if (command.GetValue("upsert", false).ToBoolean())
@@ -398,7 +389,10 @@ public sealed class MongoStandInServer : IDisposable
         }
         if (!command.Contains("autocommit") || command["autocommit"].ToBoolean())
         {
-            collection.Version += write ? 1 : 0;
+            if (write)
+            {
+                collection.Version++;
+            }
             return (collection, collection.Documents);
         }
         string session = command["lsid"]["id"].ToString()!;
@@ -418,14 +412,26 @@ public sealed class MongoStandInServer : IDisposable
     private static BsonDocument Upsert(Collection collection, List<BsonDocument> documents, BsonDocument filter, BsonDocument update)
     {
         var seed = new BsonDocument(filter.Where(e => !e.Name.StartsWith('$')));
-        BsonDocument created = Apply(seed, update, inserting: true);
-        if (!created.Contains("_id"))
+        return Add(collection, documents, Apply(seed, update, inserting: true));
+    }
+
+    private static BsonDocument Add(Collection collection, List<BsonDocument> documents, BsonDocument document)
+    {
+        if (!document.Contains("_id"))
         {
-            created.InsertAt(0, new BsonElement("_id", ObjectId.GenerateNewId()));
+            document.InsertAt(0, new BsonElement("_id", ObjectId.GenerateNewId()));
         }
-        CheckUnique(collection, documents, created, replacing: null);
-        documents.Add(created);
-        return created;
+        CheckUnique(collection, documents, document, replacing: null);
+        documents.Add(document);
+        return document;
+    }
+
+    private static BsonDocument Modify(Collection collection, List<BsonDocument> documents, BsonDocument target, BsonDocument update)
+    {
+        BsonDocument changed = Apply(target, update, inserting: false);
+        CheckUnique(collection, documents, changed, replacing: target);
+        documents[documents.IndexOf(target)] = changed;
+        return changed;
     }
 
     // A replacement document keeps the _id; $set, $setOnInsert (on insert only) and $inc change fields.
@@ -519,6 +525,9 @@ public sealed class MongoStandInServer : IDisposable
         }
         return result;
     }
+
+    private static BsonDocument WriteError(int index, CommandError error) =>
+        new() { { "index", index }, { "code", error.Code }, { "errmsg", error.Message } };
 
     private static BsonDocument Failure(CommandError error) => new()
     {
