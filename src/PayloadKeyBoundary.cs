@@ -215,41 +215,37 @@ public sealed class PayloadKeyBoundary : IPayloadKeyBoundary, IAsyncDisposable
         return Encoding.UTF8.GetBytes(secretText);
     }
 
-    private async Task<(BoundaryStoreBase Store, CancellationToken Token)> EnsureOperationalAsync(CancellationToken ct)
+    // The caller owns the deadline source and disposes it when its operation ends, so the
+    // returned token keeps both the deadline and the link to the caller's token.
+    private async Task<(BoundaryStoreBase Store, CancellationToken Token)> EnsureOperationalAsync(
+        CancellationTokenSource deadline)
     {
         ObjectDisposedException.ThrowIf(_disposed, this);
         if (!_initialized)
         {
             throw new PayloadKeyDeniedException();
         }
-        CancellationTokenSource deadline = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        deadline.CancelAfter(_options.OperationDeadline);
         try
         {
-            deadline.CancelAfter(_options.OperationDeadline);
-            try
-            {
-                await _store.PingAsync(deadline.Token);
-            }
-            catch (PayloadKeyDeniedException)
-            {
-                throw;
-            }
-            catch (Exception ex)
-            {
-                throw new PayloadKeyDeniedException();
-            }
-            return (_store, deadline.Token);
+            await _store.PingAsync(deadline.Token);
         }
-        finally
+        catch (PayloadKeyDeniedException)
         {
-            deadline.Dispose();
+            throw;
         }
+        catch (Exception ex)
+        {
+            throw new PayloadKeyDeniedException();
+        }
+        return (_store, deadline.Token);
     }
 
     public async Task<KeyReference> ProvisionOrResolveCurrentAsync(PayloadKeyScope scope, CancellationToken ct)
     {
         scope.Validate();
-        (BoundaryStoreBase store, CancellationToken token) = await EnsureOperationalAsync(ct);
+        using CancellationTokenSource deadline = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        (BoundaryStoreBase store, CancellationToken token) = await EnsureOperationalAsync(deadline);
         _ = MongoBoundaryStore.ScopeKeyOf(scope);
         try
         {
@@ -274,7 +270,8 @@ public sealed class PayloadKeyBoundary : IPayloadKeyBoundary, IAsyncDisposable
         CancellationToken ct)
     {
         scope.Validate();
-        (BoundaryStoreBase store, CancellationToken token) = await EnsureOperationalAsync(ct);
+        using CancellationTokenSource deadline = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        (BoundaryStoreBase store, CancellationToken token) = await EnsureOperationalAsync(deadline);
         string scopeKeyText = MongoBoundaryStore.ScopeKeyOf(scope);
         try
         {
@@ -337,7 +334,8 @@ public sealed class PayloadKeyBoundary : IPayloadKeyBoundary, IAsyncDisposable
         WrappedDek wrapped, CancellationToken ct)
     {
         scope.Validate();
-        (BoundaryStoreBase store, CancellationToken token) = await EnsureOperationalAsync(ct);
+        using CancellationTokenSource deadline = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        (BoundaryStoreBase store, CancellationToken token) = await EnsureOperationalAsync(deadline);
         string scopeKeyText = MongoBoundaryStore.ScopeKeyOf(scope);
         try
         {
@@ -399,7 +397,8 @@ public sealed class PayloadKeyBoundary : IPayloadKeyBoundary, IAsyncDisposable
     public async Task<KeyStatus> GetStatusAsync(PayloadKeyScope scope, KeyReference key, CancellationToken ct)
     {
         scope.Validate();
-        (BoundaryStoreBase store, CancellationToken token) = await EnsureOperationalAsync(ct);
+        using CancellationTokenSource deadline = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        (BoundaryStoreBase store, CancellationToken token) = await EnsureOperationalAsync(deadline);
         string scopeKeyText = MongoBoundaryStore.ScopeKeyOf(scope);
         try
         {
@@ -436,7 +435,8 @@ public sealed class PayloadKeyBoundary : IPayloadKeyBoundary, IAsyncDisposable
         {
             throw new PayloadKeyDeniedException();
         }
-        (BoundaryStoreBase store, CancellationToken token) = await EnsureOperationalAsync(ct);
+        using CancellationTokenSource deadline = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        (BoundaryStoreBase store, CancellationToken token) = await EnsureOperationalAsync(deadline);
         string scopeKeyText = MongoBoundaryStore.ScopeKeyOf(scope);
         try
         {
@@ -468,7 +468,8 @@ public sealed class PayloadKeyBoundary : IPayloadKeyBoundary, IAsyncDisposable
         {
             throw new PayloadKeyDeniedException();
         }
-        (BoundaryStoreBase store, CancellationToken token) = await EnsureOperationalAsync(ct);
+        using CancellationTokenSource deadline = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        (BoundaryStoreBase store, CancellationToken token) = await EnsureOperationalAsync(deadline);
         string scopeKeyText = MongoBoundaryStore.ScopeKeyOf(scope);
         try
         {
@@ -500,7 +501,8 @@ public sealed class PayloadKeyBoundary : IPayloadKeyBoundary, IAsyncDisposable
         {
             throw new PayloadKeyDeniedException();
         }
-        (BoundaryStoreBase store, CancellationToken token) = await EnsureOperationalAsync(ct);
+        using CancellationTokenSource deadline = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        (BoundaryStoreBase store, CancellationToken token) = await EnsureOperationalAsync(deadline);
         string scopeKeyText = MongoBoundaryStore.ScopeKeyOf(scope);
         try
         {
@@ -534,7 +536,8 @@ public sealed class PayloadKeyBoundary : IPayloadKeyBoundary, IAsyncDisposable
     public async Task CompleteRewrapAsync(PayloadKeyScope scope, long rewrapId, CancellationToken ct)
     {
         scope.Validate();
-        (BoundaryStoreBase store, CancellationToken token) = await EnsureOperationalAsync(ct);
+        using CancellationTokenSource deadline = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        (BoundaryStoreBase store, CancellationToken token) = await EnsureOperationalAsync(deadline);
         string scopeKeyText = MongoBoundaryStore.ScopeKeyOf(scope);
         try
         {
@@ -557,7 +560,8 @@ public sealed class PayloadKeyBoundary : IPayloadKeyBoundary, IAsyncDisposable
         CancellationToken ct)
     {
         scope.Validate();
-        (BoundaryStoreBase store, CancellationToken token) = await EnsureOperationalAsync(ct);
+        using CancellationTokenSource deadline = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        (BoundaryStoreBase store, CancellationToken token) = await EnsureOperationalAsync(deadline);
         string scopeKeyText = MongoBoundaryStore.ScopeKeyOf(scope);
         bool denialAudited = false;
         async Task AuditDenial(string auditReason)
@@ -614,7 +618,8 @@ public sealed class PayloadKeyBoundary : IPayloadKeyBoundary, IAsyncDisposable
     public async Task RestoreAsync(RestorationAuthorization authorization, CancellationToken ct)
     {
         authorization.Validate();
-        (BoundaryStoreBase store, CancellationToken token) = await EnsureOperationalAsync(ct);
+        using CancellationTokenSource deadline = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        (BoundaryStoreBase store, CancellationToken token) = await EnsureOperationalAsync(deadline);
         PayloadKeyScope scope = authorization.TargetScope;
         string scopeKeyText = MongoBoundaryStore.ScopeKeyOf(scope);
         try
@@ -723,7 +728,8 @@ public sealed class PayloadKeyBoundary : IPayloadKeyBoundary, IAsyncDisposable
     internal async Task<KeyReference> ProvisionNewVersionForTestingAsync(PayloadKeyScope scope, CancellationToken ct)
     {
         scope.Validate();
-        (BoundaryStoreBase store, CancellationToken token) = await EnsureOperationalAsync(ct);
+        using CancellationTokenSource deadline = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        (BoundaryStoreBase store, CancellationToken token) = await EnsureOperationalAsync(deadline);
         if (store is not MongoBoundaryStore mongoStore)
         {
             throw new PayloadKeyDeniedException();

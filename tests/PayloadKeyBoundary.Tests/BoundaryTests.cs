@@ -78,6 +78,29 @@ public class BoundaryTests(Servers servers)
     }
 
     [Fact]
+    public async Task Wrap_WhoseAuditAppendStalls_IsCancelledAtTheOperationDeadline()
+    {
+        PayloadKeyBoundaryOptions options = servers.Options();
+        options.OperationDeadline = TimeSpan.FromMilliseconds(500);
+        await using PayloadKeyBoundary boundary = await PayloadKeyBoundary.CreateAsync(options, null, new StallingWrapAuditSink());
+        KeyReference key = await boundary.ProvisionOrResolveCurrentAsync(Scope, default);
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => boundary.WrapAsync(Scope, key,
+            RandomNumberGenerator.GetBytes(32), default).WaitAsync(TimeSpan.FromSeconds(10)));
+    }
+
+    /// <summary>An audit sink whose append of a wrap record waits until its token is cancelled.</summary>
+    private sealed class StallingWrapAuditSink : IPayloadKeyAuditSink
+    {
+        public Task AppendAsync(PayloadKeyAuditRecord record, CancellationToken ct) =>
+            record.Operation == "wrap" ? Task.Delay(Timeout.Infinite, ct) : Task.CompletedTask;
+
+        public Task<bool> VerifyChainAsync(CancellationToken ct) => Task.FromResult(true);
+
+        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
+    }
+
+    [Fact]
     public async Task Status_IsActiveAtVersion1_AndRevokedAfterRevoke()
     {
         await using PayloadKeyBoundary boundary = await PayloadKeyBoundary.CreateAsync(servers.Options());
