@@ -155,7 +155,7 @@ internal sealed class PayloadKeyVerifiedProof
         // ahead of now by up to maxClockUncertainty: with 2 s allowed, a proof issued 1.5 s ahead
         // passes. validUntil is exclusive. With maxAge of 5 minutes, a proof issued 6 minutes ago
         // is denied.
-        if (maxAge <= TimeSpan.Zero || maxClockUncertainty < TimeSpan.Zero || issuedAt - now > maxClockUncertainty || now < freshUntil || now >= validUntil || issuedAt > validUntil || now - issuedAt > maxAge) throw new PayloadKeyDeniedException();
+        if (maxAge <= TimeSpan.Zero || maxClockUncertainty < TimeSpan.Zero || issuedAt - now > maxClockUncertainty || now > freshUntil || now >= validUntil || issuedAt > validUntil || now - issuedAt > maxAge) throw new PayloadKeyDeniedException();
     }
     internal static DateTimeOffset RequireApprovalExpiry(PkbCanonicalCbor.Value[] payload, int index)
         => Protocol.Time(payload[index]);

@@ -1,3 +1,5 @@
+using System.Security.Cryptography;
+
 namespace TorroZo.PayloadKeyBoundary.Tests;
 
 public class ProofModelTests
@@ -37,6 +39,39 @@ public class ProofModelTests
         var registry = new ConfiguredPayloadKeyTrustRegistry([Entry(Rule())]);
         Assert.Throws<PayloadKeyDeniedException>(() => registry.Find(PayloadKeyProofKind.Consumer, issuer, keyId,
             audience, storeId, withScope ? Scope : null!, PayloadKeyAction.Wrap));
+    }
+
+    [Fact]
+    public void InvocationProof_IsAcceptedWhileFresh_AndDeniedPastItsFreshUntil()
+    {
+        using ECDsa signer = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        DateTimeOffset issuedAt = DateTimeOffset.UtcNow;
+        byte[] operationId = RandomNumberGenerator.GetBytes(32), phaseNonce = RandomNumberGenerator.GetBytes(32),
+            argsDigest = RandomNumberGenerator.GetBytes(32);
+        var request = new PhaseRequest(PayloadKeyPhase.AtomicValidation, "pkb", "store-1", operationId, phaseNonce, null,
+            PayloadKeyAction.Wrap, Scope, PayloadKeyTargets.Discovery(), argsDigest, null, null, null);
+        static byte[] Text(string text) => PkbCanonicalCbor.EncodeText(text);
+        byte[] Time(TimeSpan after) => PkbCanonicalCbor.EncodeInteger((issuedAt + after).ToUnixTimeMilliseconds());
+        byte[] body = PkbCanonicalCbor.EncodeArray(Text(PayloadKeyVerifiedProof.ProtocolTag), Text("Invocation"),
+            Text("AtomicValidation"), Text("issuer-1"), Text("key-1"), Text("pkb"), Text("store-1"),
+            PkbCanonicalCbor.EncodeBytes(operationId), PkbCanonicalCbor.EncodeBytes(phaseNonce),
+            PkbCanonicalCbor.EncodeBytes(RandomNumberGenerator.GetBytes(32)), Time(TimeSpan.Zero),
+            Time(TimeSpan.FromSeconds(30)), Time(TimeSpan.FromMinutes(1)), PkbCanonicalCbor.EncodeNull(), Text("Wrap"),
+            PkbCanonicalCbor.EncodeArray(Text("tenant-a"), Text("billing"), Text("invoices"), Text("live"), Text("eu-west")),
+            PayloadKeyTargets.Discovery().ToCanonical(), PkbCanonicalCbor.EncodeBytes(argsDigest),
+            PkbCanonicalCbor.EncodeArray(Text("a"), Text("b"), Text("c"), Text("d"), Text("e")));
+        var proof = new SignedProof(body, signer.SignData(body, HashAlgorithmName.SHA256));
+        var rule = new TrustRule("ES256", signer.ExportSubjectPublicKeyInfo(), DateTimeOffset.MinValue,
+            DateTimeOffset.MaxValue, TimeSpan.FromMinutes(5), TimeSpan.FromSeconds(2));
+        var registry = new ConfiguredPayloadKeyTrustRegistry([new PayloadKeyTrustEntry(PayloadKeyProofKind.Invocation,
+            "issuer-1", "key-1", rule, "pkb", "store-1", [Scope], [PayloadKeyAction.Wrap])]);
+
+        PayloadKeyVerifiedProof verified = PayloadKeyVerifiedProof.VerifyInitialInvocation(proof, request, registry,
+            issuedAt.AddSeconds(1));
+
+        Assert.Equal("issuer-1", verified.Issuer);
+        Assert.Throws<PayloadKeyDeniedException>(() => PayloadKeyVerifiedProof.VerifyInitialInvocation(proof, request,
+            registry, issuedAt.AddSeconds(45)));
     }
 
     [Fact]
