@@ -362,10 +362,22 @@ internal sealed class MongoBoundaryStore : BoundaryStoreBase
         history.SealedPayload = historySeal.SealedPayload;
 
         // Material is inserted first, so a failure before the lifecycle insert leaves unusable
-        // material but never an Active lifecycle record without key material.
+        // material but never an Active lifecycle record without key material. The lifecycle
+        // record and its history entry 1 share one transaction, so neither is stored alone.
         await _material.InsertOneAsync(material, cancellationToken: ct);
-        await _lifecycle.InsertOneAsync(lifecycle, cancellationToken: ct);
-        await _history.InsertOneAsync(history, cancellationToken: ct);
+        using var session = await _db.Client.StartSessionAsync(cancellationToken: ct);
+        session.StartTransaction();
+        try
+        {
+            await _lifecycle.InsertOneAsync(session, lifecycle, cancellationToken: ct);
+            await _history.InsertOneAsync(session, history, cancellationToken: ct);
+        }
+        catch (Exception ex) when (ex is MongoException or TimeoutException or OperationCanceledException)
+        {
+            await AbortUncommittedAsync(session, CancellationToken.None);
+            throw;
+        }
+        await session.CommitTransactionAsync(ct);
         return (keyId, version);
     }
 

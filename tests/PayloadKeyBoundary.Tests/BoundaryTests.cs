@@ -60,6 +60,21 @@ public class BoundaryTests(Servers servers)
     }
 
     [Fact]
+    public async Task Provision_WhoseHistoryInsertFails_LeavesNoActiveLifecycleRecord()
+    {
+        PayloadKeyBoundaryOptions options = servers.Options();
+        await using PayloadKeyBoundary boundary = await PayloadKeyBoundary.CreateAsync(options);
+        string scopeKey = MongoBoundaryStore.ScopeKeyOf(Scope);
+        IMongoDatabase database = new MongoClient(servers.MongoConnectionString).GetDatabase(options.MongoDatabase);
+        await database.GetCollection<BsonDocument>("pkb_transition_history").InsertOneAsync(new BsonDocument("_id",
+            MongoBoundaryStore.LifecycleId(scopeKey, $"kek-{scopeKey}-v1", 1) + MongoBoundaryStore.ScopeFieldSeparator + "1"));
+
+        await Denied(() => boundary.ProvisionOrResolveCurrentAsync(Scope, default));
+
+        Assert.Empty(await database.GetCollection<BsonDocument>("pkb_kek_lifecycle").Find(new BsonDocument()).ToListAsync());
+    }
+
+    [Fact]
     public async Task WrapThenUnwrap_RoundTrips_AndDeniesAChangedByteAnotherKeyVersionOrAShortDek()
     {
         await using PayloadKeyBoundary boundary = await PayloadKeyBoundary.CreateAsync(servers.Options());
