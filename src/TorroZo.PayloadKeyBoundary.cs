@@ -25,7 +25,6 @@ internal sealed class MongoAuditSink : IPayloadKeyAuditSink
     private readonly ILogger _logger;
     private readonly byte[] _integrityKey;
     private readonly SemaphoreSlim _gate = new(1, 1);
-    private string? _lastHashHex;
     private bool _seqUniquenessEnforced;
 
     public MongoAuditSink(string connectionString, string databaseName, byte[] integrityKey, ILogger logger)
@@ -100,14 +99,15 @@ internal sealed class MongoAuditSink : IPayloadKeyAuditSink
         {
             // The unique seq index rejects any duplicate sequence number, so the chain cannot fork.
             await EnsureSequenceUniquenessAsync(ct).ConfigureAwait(false);
-            // The cached hash is used only after a successful insert in this process; on first
-            // append it is read from the highest-seq stored record, or 64 zeros when the
-            // collection is empty, matching the starting value VerifyChainAsync expects.
-            string prevHash = _lastHashHex ?? await LoadLastHashAsync(ct).ConfigureAwait(false);
             // Seq is max stored seq plus one, so an empty collection starts at 1. The gate
             // serialises appends only within this instance; the unique seq index is what rejects a
             // second writer picking the same number.
             var seq = await NextSeqAsync(ct).ConfigureAwait(false);
+            // The previous hash is read from the highest-seq stored record on every append, after
+            // seq, since another sink instance or process may have appended since this one did: a
+            // record stored in between holds this seq, so the insert below is rejected. An empty
+            // collection gives 64 zeros, matching the starting value VerifyChainAsync expects.
+            string prevHash = await LoadLastHashAsync(ct).ConfigureAwait(false);
             // The hash covers the fields as stored (each cut by Sanitize), so VerifyChainAsync,
             // which rebuilds the hash from the stored fields, gets the same preimage.
             record = record with
@@ -153,10 +153,6 @@ internal sealed class MongoAuditSink : IPayloadKeyAuditSink
                 _logger.LogError("audit sink write failed — denying operation");
                 throw new PayloadKeyDeniedException();
             }
-
-            // Set only after the insert succeeds, so a failed write leaves the cached tail
-            // unchanged and the next append links to the last persisted entry.
-            _lastHashHex = entryHash;
         }
         finally
         {

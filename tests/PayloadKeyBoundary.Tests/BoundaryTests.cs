@@ -198,6 +198,21 @@ public class BoundaryTests(Servers servers)
         Assert.Equal(KeyLifecycleState.Revoked, (await boundary.GetStatusAsync(Scope, key, default)).State);
     }
 
+    [Fact]
+    public async Task TwoBoundariesOnOneDatabase_AppendToOneAuditChain_ThatTheNextStartVerifies()
+    {
+        PayloadKeyBoundaryOptions options = servers.Options();
+        await using (PayloadKeyBoundary first = await PayloadKeyBoundary.CreateAsync(options))
+        await using (PayloadKeyBoundary second = await PayloadKeyBoundary.CreateAsync(options))
+        {
+            await first.ProvisionOrResolveCurrentAsync(Scope, default);
+            await second.ProvisionOrResolveCurrentAsync(Scope, default);
+            await first.ProvisionOrResolveCurrentAsync(Scope, default);
+        }
+
+        await (await PayloadKeyBoundary.CreateAsync(options)).DisposeAsync();
+    }
+
     [Theory]
     [InlineData("pkb_audit", "reason")]
     [InlineData("pkb_transition_history", "EntryHashHex")]
