@@ -73,7 +73,14 @@ internal sealed class MongoAuditSink : IPayloadKeyAuditSink
         catch (MongoCommandException ex)
             when (ex.CodeName is "IndexOptionsConflict" or "IndexKeySpecsConflict" or "IndexAlreadyExists")
         {
-            // A conflicting or equivalent index already exists — continue.
+            // A conflicting or equivalent index already exists: continue only when one of the
+            // collection's indexes makes seq unique.
+            var indexes = await (await _audit.Indexes.ListAsync(ct).ConfigureAwait(false)).ToListAsync(ct).ConfigureAwait(false);
+            if (!indexes.Any(index => index["key"].AsBsonDocument.Names.SequenceEqual(["seq"])
+                && index.GetValue("unique", false).ToBoolean()))
+            {
+                throw new PayloadKeyDeniedException();
+            }
         }
         catch (Exception ex) when (ex is MongoException or TimeoutException)
         {
@@ -83,8 +90,8 @@ internal sealed class MongoAuditSink : IPayloadKeyAuditSink
             throw new PayloadKeyDeniedException();
         }
 
-        // Set only when the index exists or a conflicting one was reported, so a failed attempt is
-        // retried on the next append.
+        // Set only when the index exists or another index already makes seq unique, so a failed
+        // attempt is retried on the next append.
         _seqUniquenessEnforced = true;
     }
 
