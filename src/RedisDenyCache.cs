@@ -90,8 +90,12 @@ internal sealed class RedisDenyCache : IDisposable
 
     private IDatabase Database()
     {
-        // The connection opens lazily on first use; this field is not synchronized across threads.
-        _multiplexer ??= ConnectionMultiplexer.Connect(_options);
+        // The connection opens lazily on first use, under a lock so that concurrent first calls
+        // open one multiplexer only.
+        lock (_options)
+        {
+            _multiplexer ??= ConnectionMultiplexer.Connect(_options);
+        }
         return _multiplexer.GetDatabase();
     }
 
