@@ -174,7 +174,14 @@ internal sealed class MongoBoundaryStore : BoundaryStoreBase
             (ex.CodeName == "IndexOptionsConflict" || ex.CodeName == "IndexKeySpecsConflict")
         {
             // an equivalent index already exists under a different name (the server's named-vs-
-            // anonymous "same options, different name" rejection) -- idempotent by intent
+            // anonymous "same options, different name" rejection) -- idempotent by intent, once an
+            // index over the same keys is found unique where a unique one is asked for
+            var wanted = keys.Render(new RenderArgs<T>(col.DocumentSerializer, col.Settings.SerializerRegistry)).Names;
+            if (unique && !(await (await col.Indexes.ListAsync(ct)).ToListAsync(ct)).Any(index =>
+                    index["key"].AsBsonDocument.Names.SequenceEqual(wanted) && index.GetValue("unique", false).ToBoolean()))
+            {
+                throw new PayloadKeyInitializationException("unique index unavailable");
+            }
         }
         catch (MongoCommandException ex) when
             (ex.Message.Contains("'unique' is not valid for an _id index"))
