@@ -176,9 +176,8 @@ internal sealed class MongoBoundaryStore : BoundaryStoreBase
             // an equivalent index already exists under a different name (the server's named-vs-
             // anonymous "same options, different name" rejection) -- idempotent by intent, once an
             // index over the same keys is found unique where a unique one is asked for
-            var wanted = keys.Render(new RenderArgs<T>(col.DocumentSerializer, col.Settings.SerializerRegistry)).Names;
-            if (unique && !(await (await col.Indexes.ListAsync(ct)).ToListAsync(ct)).Any(index =>
-                    index["key"].AsBsonDocument.Names.SequenceEqual(wanted) && index.GetValue("unique", false).ToBoolean()))
+            if (unique && !await HasUniqueIndexAsync(col,
+                    keys.Render(new RenderArgs<T>(col.DocumentSerializer, col.Settings.SerializerRegistry)).Names, ct))
             {
                 throw new PayloadKeyInitializationException("unique index unavailable");
             }
@@ -191,6 +190,12 @@ internal sealed class MongoBoundaryStore : BoundaryStoreBase
             // enforcement the caller wants, so idempotently accept it
         }
     }
+
+    // True when one of the collection's indexes is unique and covers exactly these keys.
+    internal static async Task<bool> HasUniqueIndexAsync<T>(IMongoCollection<T> col, IEnumerable<string> keyNames,
+        CancellationToken ct)
+        => (await (await col.Indexes.ListAsync(ct)).ToListAsync(ct)).Any(index =>
+            index["key"].AsBsonDocument.Names.SequenceEqual(keyNames) && index.GetValue("unique", false).ToBoolean());
 
     private (byte[] SealedPayload, byte[] Nonce, byte[] Tag) Seal(byte[] plaintext, byte[] aad)
     {

@@ -75,9 +75,7 @@ internal sealed class MongoAuditSink : IPayloadKeyAuditSink
         {
             // A conflicting or equivalent index already exists: continue only when one of the
             // collection's indexes makes seq unique.
-            var indexes = await (await _audit.Indexes.ListAsync(ct).ConfigureAwait(false)).ToListAsync(ct).ConfigureAwait(false);
-            if (!indexes.Any(index => index["key"].AsBsonDocument.Names.SequenceEqual(["seq"])
-                && index.GetValue("unique", false).ToBoolean()))
+            if (!await MongoBoundaryStore.HasUniqueIndexAsync(_audit, ["seq"], ct).ConfigureAwait(false))
             {
                 throw new PayloadKeyDeniedException();
             }
