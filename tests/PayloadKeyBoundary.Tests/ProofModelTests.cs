@@ -61,10 +61,8 @@ public class ProofModelTests
             PayloadKeyTargets.Discovery().ToCanonical(), PkbCanonicalCbor.EncodeBytes(argsDigest),
             PkbCanonicalCbor.EncodeArray(Text("a"), Text("b"), Text("c"), Text("d"), Text("e")));
         var proof = new SignedProof(body, signer.SignData(body, HashAlgorithmName.SHA256));
-        var rule = new TrustRule("ES256", signer.ExportSubjectPublicKeyInfo(), DateTimeOffset.MinValue,
-            DateTimeOffset.MaxValue, TimeSpan.FromMinutes(5), TimeSpan.FromSeconds(2));
-        var registry = new ConfiguredPayloadKeyTrustRegistry([new PayloadKeyTrustEntry(PayloadKeyProofKind.Invocation,
-            "issuer-1", "key-1", rule, "pkb", "store-1", [Scope], [PayloadKeyAction.Wrap])]);
+        var registry = new ConfiguredPayloadKeyTrustRegistry([Entry(Rule() with
+            { PublicKeySpki = signer.ExportSubjectPublicKeyInfo() }) with { Kind = PayloadKeyProofKind.Invocation }]);
 
         PayloadKeyVerifiedProof verified = PayloadKeyVerifiedProof.VerifyInitialInvocation(proof, request, registry,
             issuedAt.AddSeconds(1));
