@@ -1,275 +1,548 @@
+using System;
 using System.Buffers;
-using System.Numerics;
+using System.Linq;
+using System.Text;
 
 namespace TorroZo.PayloadKeyBoundary;
 
-public sealed record PkbPrincipal(string AuthorityNamespace, string ImmutableSubjectId)
-{
-    /// <summary>
-    /// The digest is recomputed on every access. Matches compares this digest, so the argument must
-    /// be a digest of the same 2-item array, not the raw encoding.
-    /// </summary>
-    public byte[] Canonical => PkbSignatures.Digest(PkbCanonicalCbor.EncodeArray(
-        PkbCanonicalCbor.EncodeText(AuthorityNamespace), PkbCanonicalCbor.EncodeText(ImmutableSubjectId)));
-
-    internal static PkbPrincipal FromCanonicalInternal(PkbCanonicalCbor.Value value)
-    {
-        var items = PkbValueReader.Array(value, 2);
-        PkbValueReader.Text(items, 0, out var authorityNamespace);
-        PkbValueReader.Text(items, 1, out var immutableSubjectId);
-        return new PkbPrincipal(authorityNamespace, immutableSubjectId);
-    }
-    public bool Matches(ReadOnlySpan<byte> canonicalPrincipal) => Canonical.AsSpan().SequenceEqual(canonicalPrincipal);
-}
-internal sealed class PayloadKeyVerifiedProof
-{
-    /// <summary>
-    /// A proof body is a 19-item array. Indices: 0 tag, 1 kind, 2 phase, 3 issuer, 4 keyId, 5
-    /// audience, 6 store, 7 operation id, 8 phase nonce, 9 evidence id, 10 to 12 issued/fresh/valid
-    /// times, 13 invocation binding or null, 14 action, 15 scope, 16 targets, 17 args digest, 18
-    /// kind-specific payload.
-    /// </summary>
-    internal const string ProtocolTag = "TorroZo.PKB2.CV1.1"; internal const int CommonFieldCount = 19;
-    private PayloadKeyVerifiedProof(SignedProof proof, PayloadKeyProofKind kind, PayloadKeyProofPayload schema, string issuer, string keyId, string audience, string storeId, byte[] operationId, byte[] phaseNonce, byte[] evidenceId, byte[] invocationBinding, PayloadKeyAction action, PayloadKeyScope scope, PayloadKeyTargets targets, byte[] argsDigest, PayloadKeyPhase phase, PkbCanonicalCbor.Value payload, TimeSpan maxAge, TimeSpan maxClockUncertainty)
-    { MaxAge = maxAge; MaxClockUncertainty = maxClockUncertainty; Proof = proof; Kind = kind; Schema = schema; Issuer = issuer; KeyId = keyId; Audience = audience; StoreId = storeId; OperationId = operationId; PhaseNonce = phaseNonce; EvidenceId = evidenceId; InvocationBinding = invocationBinding; Action = action; Scope = scope; Targets = targets; ArgsDigest = argsDigest; Phase = phase; Payload = payload; }
-    public SignedProof Proof { get; }
-    public PayloadKeyProofKind Kind { get; }
-    public PayloadKeyProofPayload Schema { get; }
-    public string Issuer { get; }
-    public string KeyId { get; }
-    public string Audience { get; }
-    public string StoreId { get; }
-    public byte[] OperationId { get; }
-    public byte[] PhaseNonce { get; }
-    public byte[] EvidenceId { get; }
-    public byte[] InvocationBinding { get; }
-    public PayloadKeyAction Action { get; }
-    public PayloadKeyScope Scope { get; }
-    public PayloadKeyTargets Targets { get; }
-    public byte[] ArgsDigest { get; }
-    public PayloadKeyPhase Phase { get; }
-    public PkbCanonicalCbor.Value Payload { get; }
-    /// <summary>
-    /// Recomputed from the signed body bytes on every read.
-    /// </summary>
-    public byte[] BodyDigest => PkbSignatures.Digest(Proof.CanonicalBody);
-    internal TimeSpan MaxAge { get; }
-    internal TimeSpan MaxClockUncertainty { get; }
-
-    public static PayloadKeyVerifiedProof Verify(SignedProof proof, PayloadKeyProofKind expectedKind, PayloadKeyProofPayload schema, PhaseRequest request, IPayloadKeyTrustRegistry registry, DateTimeOffset now)
-        => VerifyCore(proof, expectedKind, schema, request, registry, now, requireInvocationBinding: true);
-    internal static PayloadKeyVerifiedProof VerifyInitialInvocation(SignedProof proof, PhaseRequest request, IPayloadKeyTrustRegistry registry, DateTimeOffset now)
-    {
-        // An initial invocation is only accepted in the AtomicValidation phase, and only while the
-        // request carries no binding yet.
-        if (request is null || request.Phase != PayloadKeyPhase.AtomicValidation || request.InvocationBinding is not null)
-            throw new PayloadKeyDeniedException();
-        return VerifyCore(proof, PayloadKeyProofKind.Invocation, PayloadKeyProofPayload.Invocation, request, registry, now, requireInvocationBinding: false);
-    }
-    internal byte[] DeriveInvocationBinding()
-    {
-        if (Kind != PayloadKeyProofKind.Invocation) throw new PayloadKeyDeniedException();
-        // Items 0 to 3 are type- and size-checked before being encoded, so a malformed invocation
-        // payload is denied rather than bound.
-        var items = PkbValueReader.Array(Payload, PayloadKeyProofPayload.Invocation.FieldCount);
-        // bind the exact signed invocation body rather than semantic invocation fields
-        _ = PkbValueReader.Bytes(items, 0, Protocol.IdSize); PkbValueReader.Principal(items, 1, out _); PkbValueReader.Principal(items, 2, out _); _ = PkbValueReader.Bytes(items, 3, Protocol.DigestSize);
-        // The binding digest covers the issuer plus the first four invocation payload items,
-        // re-encoded from their parsed values. It relies on canonical encoding reproducing the
-        // signed bytes. Two issuers signing identical items therefore yield different bindings.
-        return PkbSignatures.Digest(PkbCanonicalCbor.EncodeArray(PkbCanonicalCbor.EncodeText(Issuer), PkbCanonicalCbor.Encode(items[0]), PkbCanonicalCbor.Encode(items[1]), PkbCanonicalCbor.Encode(items[2]), PkbCanonicalCbor.Encode(items[3])));
-    }
-    internal byte[] RequireInvocationId()
-    {
-        if (Kind != PayloadKeyProofKind.Invocation) throw new PayloadKeyDeniedException();
-        // The invocation id is payload item 0 and must be exactly 32 bytes.
-        return PkbValueReader.Bytes(PkbValueReader.Array(Payload, PayloadKeyProofPayload.Invocation.FieldCount), 0, Protocol.IdSize);
-    }
-    private static PayloadKeyVerifiedProof VerifyCore(SignedProof proof, PayloadKeyProofKind expectedKind, PayloadKeyProofPayload schema, PhaseRequest request, IPayloadKeyTrustRegistry registry, DateTimeOffset now, bool requireInvocationBinding)
-    {
-        ArgumentNullException.ThrowIfNull(registry);
-        // An empty body or empty signature is denied before any parsing.
-        if (proof.CanonicalBody.Length == 0 || proof.Signature.Length == 0) throw new PayloadKeyDeniedException();
-        var fields = PkbValueReader.Array(PkbCanonicalCbor.Parse(proof.CanonicalBody), CommonFieldCount);
-        PkbValueReader.Text(fields, 0, out var tag); if (!String.Equals(tag, ProtocolTag, StringComparison.Ordinal)) throw new PayloadKeyDeniedException();
-        PkbValueReader.Text(fields, 1, out var kindText); PkbValueReader.Text(fields, 2, out var phaseText);
-        // Enum.TryParse also accepts numeric text such as "3" and ignores surrounding whitespace.
-        // Requiring IsDefined and an ordinal round-trip to ToString() leaves each kind and phase
-        // exactly one accepted spelling in the signed body.
-        if (!Enum.TryParse(kindText, out PayloadKeyProofKind kind) || !Enum.IsDefined(kind) || !String.Equals(kindText, kind.ToString(), StringComparison.Ordinal) || kind != expectedKind || !Enum.TryParse(phaseText, out PayloadKeyPhase phase) || !Enum.IsDefined(phase) || !String.Equals(phaseText, phase.ToString(), StringComparison.Ordinal) || phase != request.Phase) throw new PayloadKeyDeniedException();
-        PkbValueReader.Text(fields, 3, out var issuer); PkbValueReader.Text(fields, 4, out var keyId); PkbValueReader.Text(fields, 5, out var audience); PkbValueReader.Text(fields, 6, out var storeId); PkbValueReader.Text(fields, 14, out var actionText);
-        // The action uses the same round-trip rule as kind and phase, so only the exact member
-        // name is accepted.
-        if (!Enum.TryParse(actionText, out PayloadKeyAction action) || !Enum.IsDefined(action) || !String.Equals(actionText, action.ToString(), StringComparison.Ordinal) || action != request.Action) throw new PayloadKeyDeniedException();
-        var operationId = PkbValueReader.Bytes(fields, 7, Protocol.IdSize); var phaseNonce = PkbValueReader.Bytes(fields, 8, Protocol.IdSize); var evidenceId = PkbValueReader.Bytes(fields, 9, Protocol.IdSize);
-        if (!operationId.AsSpan().SequenceEqual(request.OperationId) || !phaseNonce.AsSpan().SequenceEqual(request.PhaseNonce)) throw new PayloadKeyDeniedException();
-        if (!String.Equals(audience, request.Audience, StringComparison.Ordinal) || !String.Equals(storeId, request.StoreId, StringComparison.Ordinal)) throw new PayloadKeyDeniedException();
-        var proofScope = PkbValueReader.Scope(fields, 15);
-        if (!proofScope.Equals(request.Scope)) throw new PayloadKeyDeniedException();
-        var proofTargets = PayloadKeyTargets.FromCanonical(fields[16]);
-        // Targets are compared by their canonical encodings, so two target sets that encode to the
-        // same bytes are treated as equal.
-        if (!proofTargets.ToCanonical().AsSpan().SequenceEqual(request.Targets.ToCanonical())) throw new PayloadKeyDeniedException();
-        var argsDigest = PkbValueReader.Bytes(fields, 17, Protocol.DigestSize); if (!argsDigest.AsSpan().SequenceEqual(request.ArgsDigest)) throw new PayloadKeyDeniedException();
-        byte[]? invocationBinding = null;
-        // Field 13 must be either a 32-byte byte string or null. Any other CBOR kind is denied.
-        if (fields[13].Kind == PkbCanonicalCbor.ValueKind.ByteString) invocationBinding = PkbValueReader.Bytes(fields, 13, Protocol.DigestSize);
-        else if (fields[13].Kind != PkbCanonicalCbor.ValueKind.Null) throw new PayloadKeyDeniedException();
-        // If the request has no binding, the proof must also have none, and only the initial
-        // invocation path allows this. If the request has a binding, the proof's 32-byte binding
-        // must equal it byte for byte.
-        if (request.InvocationBinding is null) { if (requireInvocationBinding || invocationBinding is not null) throw new PayloadKeyDeniedException(); }
-        else if (invocationBinding is null || !invocationBinding.AsSpan().SequenceEqual(request.InvocationBinding)) throw new PayloadKeyDeniedException();
-        // The trust lookup uses the values taken from the proof, and it runs only after they have
-        // matched the request. A missing rule is a denial, not an error.
-        var rule = registry.Find(kind, issuer, keyId, audience, storeId, proofScope, action);
-        if (rule is null) throw new PayloadKeyDeniedException();
-        // The role check compares the caller's schema with the role for the proof's kind.
-        // Continuity and AuditAck share ExternalAuditAuthority, and OrderedReceipt and
-        // ReleaseDecision share ResourceAuthority, so those schema pairs pass this check together.
-        if (!String.Equals("ES256", rule.Algorithm, StringComparison.Ordinal) || !String.Equals(PayloadKeyIssuerRole.ForKind(kind), schema.Role, StringComparison.Ordinal)) throw new PayloadKeyDeniedException();
-        // The key's window includes both ends: now equal to NotBefore or to ExpiresAt is accepted.
-        if (now < rule.NotBefore || now > rule.ExpiresAt) throw new PayloadKeyDeniedException();
-        // The signature covers the raw received body bytes, not a re-encoding of the parsed
-        // fields.
-        VerifySignature(proof, rule.PublicKeySpki);
-        VerifyTimes(fields, now, rule.MaxAge, rule.MaxClockUncertainty);
-        // Only the top-level item count of the payload is checked here, and only after signature
-        // and time checks have passed.
-        schema.ValidateStructure(fields[18]);
-        return new PayloadKeyVerifiedProof(proof, kind, schema, issuer, keyId, audience, storeId, operationId, phaseNonce, evidenceId, invocationBinding, action, proofScope, proofTargets, argsDigest, phase, fields[18], rule.MaxAge, rule.MaxClockUncertainty);
-    }
-    private static void VerifySignature(SignedProof proof, ReadOnlyMemory<byte> publicKeySpki)
-    {
-        using var key = System.Security.Cryptography.ECDsa.Create();
-        // If read differs from the SPKI length, trailing bytes were present and the key is denied.
-        // The key must also be on P-256. CryptographicException is turned into a denial, so
-        // callers only ever see PayloadKeyDeniedException.
-        try { key.ImportSubjectPublicKeyInfo(publicKeySpki.Span, out var read); if (read != publicKeySpki.Length || key.ExportParameters(false).Curve.Oid.Value != System.Security.Cryptography.ECCurve.NamedCurves.nistP256.Oid.Value) throw new PayloadKeyDeniedException(); if (!key.VerifyData(proof.CanonicalBody.Span, proof.Signature.Span, System.Security.Cryptography.HashAlgorithmName.SHA256)) throw new PayloadKeyDeniedException(); }
-        catch (System.Security.Cryptography.CryptographicException) { throw new PayloadKeyDeniedException(); }
-    }
-    private static void VerifyTimes(PkbCanonicalCbor.Value[] fields, DateTimeOffset now, TimeSpan maxAge, TimeSpan maxClockUncertainty)
-    {
-        var issuedAt = Protocol.Time(fields[10]); var freshUntil = Protocol.Time(fields[11]); var validUntil = Protocol.Time(fields[12]);
-        // A non-positive maxAge or a negative uncertainty denies every proof. issuedAt may lie
-        // ahead of now by up to maxClockUncertainty: with 2 s allowed, a proof issued 1.5 s ahead
-        // passes. validUntil is exclusive. With maxAge of 5 minutes, a proof issued 6 minutes ago
-        // is denied.
-        if (maxAge <= TimeSpan.Zero || maxClockUncertainty < TimeSpan.Zero || issuedAt - now > maxClockUncertainty || now > freshUntil || now >= validUntil || issuedAt > validUntil || now - issuedAt > maxAge) throw new PayloadKeyDeniedException();
-    }
-    internal static DateTimeOffset RequireApprovalExpiry(PkbCanonicalCbor.Value[] payload, int index)
-        => Protocol.Time(payload[index]);
-}
-
-internal static class Protocol
-{
-    internal const int IdSize = 32; internal const int DigestSize = 32;
-    internal static DateTimeOffset Time(PkbCanonicalCbor.Value value)
-    {
-        var milliseconds = PkbValueReader.Integer(value);
-        // Milliseconds outside DateTimeOffset's range (year 1 through 9999) become a denial
-        // instead of letting ArgumentOutOfRangeException escape.
-        try { return DateTimeOffset.FromUnixTimeMilliseconds(milliseconds); }
-        catch (ArgumentOutOfRangeException) { throw new PayloadKeyDeniedException(); }
-    }
-}
-internal static class PkbValueReader
-{
-    internal static PkbCanonicalCbor.Value[] Array(PkbCanonicalCbor.Value value, int expectedCount) { if (value.Kind != PkbCanonicalCbor.ValueKind.Array) throw new PayloadKeyDeniedException(); var items = value.Items; if (items.Length != expectedCount) throw new PayloadKeyDeniedException(); return items; }
-    internal static PkbCanonicalCbor.Value[] ArrayAny(PkbCanonicalCbor.Value value) { if (value.Kind != PkbCanonicalCbor.ValueKind.Array) throw new PayloadKeyDeniedException(); return value.Items; }
-    internal static long Integer(PkbCanonicalCbor.Value value) { if (value.Kind != PkbCanonicalCbor.ValueKind.Integer) throw new PayloadKeyDeniedException(); return value.Integer; }
-    internal static byte[] Bytes(PkbCanonicalCbor.Value[] items, int index, int size) { if (items[index].Kind != PkbCanonicalCbor.ValueKind.ByteString || items[index].Bytes.Length != size) throw new PayloadKeyDeniedException(); return items[index].Bytes; }
-    internal static void Bytes(PkbCanonicalCbor.Value value, int size, out byte[] bytes)
-    {
-        if (value.Kind != PkbCanonicalCbor.ValueKind.ByteString || value.Bytes.Length != size)
-            throw new PayloadKeyDeniedException();
-        bytes = value.Bytes;
-    }
-    internal static void Text(PkbCanonicalCbor.Value[] items, int index, out string text) { if (items[index].Kind != PkbCanonicalCbor.ValueKind.TextString) throw new PayloadKeyDeniedException(); text = items[index].Text; ValidateText(text); }
-    internal static string Text(PkbCanonicalCbor.Value[] items, int index) { Text(items, index, out var text); return text; }
-    internal static void Null(PkbCanonicalCbor.Value value) { if (value.Kind != PkbCanonicalCbor.ValueKind.Null) throw new PayloadKeyDeniedException(); }
-    internal static byte[] Bytes(PkbCanonicalCbor.Value arrayValue, int index, int size) => Bytes(arrayValue.Items, index, size);
-    internal static void Text(PkbCanonicalCbor.Value arrayValue, int index, out string text) => Text(arrayValue.Items, index, out text);
-    internal static void Principal(PkbCanonicalCbor.Value arrayValue, int index, out PkbPrincipal principal)
-        => principal = PkbPrincipal.FromCanonicalInternal(arrayValue.Items[index]);
-    internal static void Principal(PkbCanonicalCbor.Value[] items, int index, out PkbPrincipal principal)
-        => principal = PkbPrincipal.FromCanonicalInternal(items[index]);
-    internal static bool Boolean(PkbCanonicalCbor.Value value)
-    { if (value.Kind != PkbCanonicalCbor.ValueKind.Boolean) throw new PayloadKeyDeniedException(); return value.Boolean; }
-    internal static PkbCanonicalCbor.Value[] Items(PkbCanonicalCbor.Value value, int expectedCount)
-        => Array(value, expectedCount);
-    internal static PayloadKeyScope Scope(PkbCanonicalCbor.Value arrayValue, int index)
-        => Scope(arrayValue.Items, index);
-    internal static PayloadKeyScope Scope(PkbCanonicalCbor.Value[] items, int index)
-    { var scope = Array(items[index], 5); Text(scope, 0, out var tenant); Text(scope, 1, out var purpose); Text(scope, 2, out var pseudonym); Text(scope, 3, out var key); Text(scope, 4, out var scheme); return new PayloadKeyScope(tenant, purpose, pseudonym, key, scheme); }
-    /// <summary>
-    /// The anchor is [streamId, sequence, 32-byte digest]. A negative sequence is denied, but only
-    /// after all three items have passed their type checks.
-    /// </summary>
-    internal static AuditAnchor Anchor(PkbCanonicalCbor.Value value) { var items = Array(value, 3); var streamId = Text(items, 0); var sequence = Integer(items[1]); Bytes(items[2], Protocol.DigestSize, out var digest); if (sequence < 0) throw new PayloadKeyDeniedException(); return new AuditAnchor(streamId, sequence, digest); }
-    /// <summary>
-    /// Text must be non-empty, contain no control characters, and already be in NFC. Non-NFC text
-    /// is rejected, not normalized, so equal-looking strings always compare equal ordinally.
-    /// </summary>
-    internal static void ValidateText(string text) { if (String.IsNullOrEmpty(text)) throw new PayloadKeyDeniedException(); foreach (var character in text) { if (Char.IsControl(character)) throw new PayloadKeyDeniedException(); } if (!text.IsNormalized(System.Text.NormalizationForm.FormC)) throw new PayloadKeyDeniedException(); }
-    /// <summary>
-    /// throwOnInvalidBytes is true, so invalid UTF-8 throws DecoderFallbackException instead of
-    /// being replaced.
-    /// </summary>
-    private static readonly System.Text.UTF8Encoding StrictUtf8 = new(false, true);
-    /// <summary>
-    /// This overload lets DecoderFallbackException escape to the caller.
-    /// </summary>
-    internal static string Text(System.ReadOnlySpan<byte> value) => StrictUtf8.GetString(value);
-    /// <summary>
-    /// This overload turns invalid UTF-8 into a denial.
-    /// </summary>
-    internal static string RequireTextEncoding(System.ReadOnlySpan<byte> value) { try { return StrictUtf8.GetString(value); } catch (System.Text.DecoderFallbackException) { throw new PayloadKeyDeniedException(); } }
-}
-internal sealed class PayloadKeyProofPayload
-{
-    public static readonly PayloadKeyProofPayload Invocation = new("InvocationAuthenticator", 5);
-    public static readonly PayloadKeyProofPayload Consumer = new("ScopeAuthorizer", 5);
-    public static readonly PayloadKeyProofPayload Grant = new("IndependentGrantAuthority", 9);
-    public static readonly PayloadKeyProofPayload Delegation = new("DelegationAuthority", 7);
-    public static readonly PayloadKeyProofPayload CurrentStatus = new("OrderedStatusAuthority", 4);
-    public static readonly PayloadKeyProofPayload Checkpoint = new("IndependentCheckpointAuthority", 5);
-    public static readonly PayloadKeyProofPayload WriterFence = new("WriterAuthority", 7);
-    public static readonly PayloadKeyProofPayload Deletion = new("AuthoritativeEnvelopeStore", 5);
-    public static readonly PayloadKeyProofPayload Continuity = new("ExternalAuditAuthority", 3);
-    public static readonly PayloadKeyProofPayload AuditAck = new("ExternalAuditAuthority", 8);
-    public static readonly PayloadKeyProofPayload OrderedReceipt = new("ResourceAuthority", 11);
-    public static readonly PayloadKeyProofPayload ReleaseDecision = new("ResourceAuthority", 10);
-    public static readonly PayloadKeyProofPayload RecoveryDecision = new("RecoveryAuthority", 9);
-    private PayloadKeyProofPayload(string role, int fieldCount) { Role = role; FieldCount = fieldCount; }
-    public string Role { get; }
-    public int FieldCount { get; }
-    internal static PayloadKeyProofPayload For(PayloadKeyProofKind kind) => kind switch
-    {
-        PayloadKeyProofKind.Invocation => Invocation,
-        PayloadKeyProofKind.Consumer => Consumer,
-        PayloadKeyProofKind.Grant => Grant,
-        PayloadKeyProofKind.Delegation => Delegation,
-        PayloadKeyProofKind.CurrentStatus => CurrentStatus,
-        PayloadKeyProofKind.Checkpoint => Checkpoint,
-        PayloadKeyProofKind.WriterFence => WriterFence,
-        PayloadKeyProofKind.Deletion => Deletion,
-        PayloadKeyProofKind.Continuity => Continuity,
-        PayloadKeyProofKind.AuditAck => AuditAck,
-        PayloadKeyProofKind.OrderedReceipt => OrderedReceipt,
-        PayloadKeyProofKind.ReleaseDecision => ReleaseDecision,
-        PayloadKeyProofKind.RecoveryDecision => RecoveryDecision,
-        _ => throw new PayloadKeyDeniedException()
-    };
-    /// <summary>
-    /// Only the array kind and top-level length are checked. The contents of items are validated
-    /// elsewhere.
-    /// </summary>
-    public void ValidateStructure(PkbCanonicalCbor.Value payload) { if (payload.Kind != PkbCanonicalCbor.ValueKind.Array || payload.Items.Length != FieldCount) throw new PayloadKeyDeniedException(); }
-}
 /// <summary>
-/// Several kinds map to the same role: Continuity and AuditAck, and OrderedReceipt and
-/// ReleaseDecision. An unknown kind is denied.
+/// RFC 8949 §4.2.1 deterministic CBOR encoder for the exact data model the
+/// PKB proof binding requires (Section 9.10): unsigned and negative integers,
+/// byte strings, text strings, arrays, null, and false/true.
 /// </summary>
-public static class PayloadKeyIssuerRole { public const string InvocationAuthenticator = "InvocationAuthenticator"; public const string ScopeAuthorizer = "ScopeAuthorizer"; public const string IndependentGrantAuthority = "IndependentGrantAuthority"; public const string DelegationAuthority = "DelegationAuthority"; public const string OrderedStatusAuthority = "OrderedStatusAuthority"; public const string IndependentCheckpointAuthority = "IndependentCheckpointAuthority"; public const string WriterAuthority = "WriterAuthority"; public const string AuthoritativeEnvelopeStore = "AuthoritativeEnvelopeStore"; public const string ExternalAuditAuthority = "ExternalAuditAuthority"; public const string ResourceAuthority = "ResourceAuthority"; public const string RecoveryAuthority = "RecoveryAuthority"; public static string ForKind(PayloadKeyProofKind kind) => kind switch { PayloadKeyProofKind.Invocation => InvocationAuthenticator, PayloadKeyProofKind.Consumer => ScopeAuthorizer, PayloadKeyProofKind.Grant => IndependentGrantAuthority, PayloadKeyProofKind.Delegation => DelegationAuthority, PayloadKeyProofKind.CurrentStatus => OrderedStatusAuthority, PayloadKeyProofKind.Checkpoint => IndependentCheckpointAuthority, PayloadKeyProofKind.WriterFence => WriterAuthority, PayloadKeyProofKind.Deletion => AuthoritativeEnvelopeStore, PayloadKeyProofKind.Continuity => ExternalAuditAuthority, PayloadKeyProofKind.AuditAck => ExternalAuditAuthority, PayloadKeyProofKind.OrderedReceipt => ResourceAuthority, PayloadKeyProofKind.ReleaseDecision => ResourceAuthority, PayloadKeyProofKind.RecoveryDecision => RecoveryAuthority, _ => throw new PayloadKeyDeniedException() }; }
-public readonly record struct SignedProof(ReadOnlyMemory<byte> CanonicalBody, ReadOnlyMemory<byte> Signature);
+/// <remarks>
+/// Deterministic encoding rules enforced (RFC 8949 §4.2.1):
+/// <list type="bullet">
+/// <item>All extended integers use the smallest possible representation
+/// (preferred / shortest-form encoding).</item>
+/// <item>Map key ordering and indefinite-length forms do not exist in this data
+/// model.</item>
+/// <item>Floating point is not part of this data model and is never emitted.</item>
+/// </list>
+/// </remarks>
+internal static class PkbCanonicalCbor
+{
+    // Major types (RFC 8949 §3).
+    private const byte MajorUnsigned = 0x00;
+    /// <summary>
+    /// The low five bits of each initial byte are left clear for the additional info, so major type
+    /// n is n shifted left by five.
+    /// </summary>
+    private const byte MajorNegative = 0x20;
+    private const byte MajorBytes = 0x40;
+    private const byte MajorText = 0x60;
+    private const byte MajorArray = 0x80;
+    private const byte MajorSimple = 0xE0;
+
+    /// <summary>
+    /// Maximum nesting depth the canonical parser accepts. The bound denies
+    /// pathological or malicious nesting.
+    /// </summary>
+    internal const int MaxDepth = 8;
+
+    /// <summary>Encodes a signed 64-bit integer in its shortest form.</summary>
+    internal static byte[] EncodeInteger(long value)
+    {
+        // Nine bytes is the largest head: one initial byte plus an eight-byte argument.
+        var writer = new ArrayBufferWriter<byte>(9);
+        if (value >= 0)
+        {
+            // Zero and positive values use major type 0, so 23 encodes as the single byte 0x17 and
+            // 24 as 0x18 0x18.
+            WriteTypeAndLength(writer, MajorUnsigned, unchecked((ulong)value));
+        }
+        else
+        {
+            // A negative integer n is encoded as CBOR major type 1 carrying
+            // |n| - 1 (RFC 8949 §3.1); -1 - value never overflows for long.
+            WriteTypeAndLength(writer, MajorNegative, unchecked((ulong)(-1L - value)));
+        }
+
+        // Returns a fresh array, so callers can keep or concatenate it without sharing the
+        // writer's buffer.
+        return writer.WrittenSpan.ToArray();
+    }
+
+    /// <summary>Encodes a definite-length byte string in its shortest form.</summary>
+    internal static byte[] EncodeBytes(ReadOnlySpan<byte> value)
+    {
+        // Capacity covers the payload plus the largest possible head, so the writer never needs to
+        // grow.
+        var writer = new ArrayBufferWriter<byte>(value.Length + 9);
+        WriteTypeAndLength(writer, MajorBytes, unchecked((ulong)value.Length));
+        writer.Write(value);
+        return writer.WrittenSpan.ToArray();
+    }
+
+    /// <summary>Encodes a definite-length text string (UTF-8) in its shortest form.</summary>
+    internal static byte[] EncodeText(string value)
+    {
+        // Null text is denied rather than encoded as an empty string, which would be a different
+        // and valid value.
+        if (value is null)
+        {
+            throw new PayloadKeyDeniedException();
+        }
+
+        // The head carries the UTF-8 byte count, not the char count: "é" is one char but encodes
+        // with length 2.
+        byte[] utf8 = Encoding.UTF8.GetBytes(value);
+        var writer = new ArrayBufferWriter<byte>(utf8.Length + 9);
+        WriteTypeAndLength(writer, MajorText, unchecked((ulong)utf8.Length));
+        writer.Write(utf8);
+        return writer.WrittenSpan.ToArray();
+    }
+
+    /// <summary>The CBOR null simple value, major 7 additional 22.</summary>
+    internal static byte[] EncodeNull()
+    {
+        // 0xE0 | 0x16 gives the single byte 0xF6.
+        return [MajorSimple | 0x16];
+    }
+
+    /// <summary>The CBOR false/true simple values, major 7 additional 20/21.</summary>
+    internal static byte[] EncodeBoolean(bool value)
+    {
+        // false encodes as 0xF4 and true as 0xF5.
+        return [(byte)(MajorSimple | (value ? 0x15 : 0x14))];
+    }
+
+    /// <summary>Encodes a definite-length array whose items are already canonical.</summary>
+    internal static byte[] EncodeArray(params byte[][] encodedItems)
+    {
+        if (encodedItems is null)
+        {
+            throw new PayloadKeyDeniedException();
+        }
+
+        // The initial capacity is only a hint; the writer grows as items are appended.
+        var writer = new ArrayBufferWriter<byte>(encodedItems.Length + 1);
+        WriteTypeAndLength(writer, MajorArray, unchecked((ulong)encodedItems.Length));
+        // Items are appended exactly as given, so the result is canonical only when each item
+        // already is.
+        foreach (byte[] item in encodedItems)
+        {
+            if (item is null)
+            {
+                throw new PayloadKeyDeniedException();
+            }
+
+            writer.Write(item);
+        }
+
+        return writer.WrittenSpan.ToArray();
+    }
+
+    /// <summary>Encodes a decoded value back into its canonical form.</summary>
+    internal static byte[] Encode(Value value)
+    {
+        // Round-trips a parsed value, so re-encoding any output of Parse gives the same bytes it
+        // came from.
+        return value.Kind switch
+        {
+            ValueKind.Integer => EncodeInteger(value.Integer),
+            ValueKind.ByteString => EncodeBytes(value.Bytes),
+            ValueKind.TextString => EncodeText(value.Text),
+            ValueKind.Array => EncodeArray(value.Items.Select(Encode).ToArray()),
+            ValueKind.Null => EncodeNull(),
+            ValueKind.Boolean => EncodeBoolean(value.Boolean),
+            _ => throw new PayloadKeyDeniedException()
+        };
+    }
+
+    /// <summary>
+    /// Concatenates canonically encoded field items in fixed declaration order,
+    /// producing the proof binding (Section 9.10.R, Rule B-3).
+    /// </summary>
+    internal static byte[] Concat(params ReadOnlyMemory<byte>[] parts)
+    {
+        // Parts are joined with no separators or length prefixes; each part must therefore be a
+        // self-delimiting CBOR item to keep the binding unambiguous.
+        var writer = new ArrayBufferWriter<byte>(16);
+        foreach (ReadOnlyMemory<byte> part in parts)
+        {
+            writer.Write(part.Span);
+        }
+
+        return writer.WrittenSpan.ToArray();
+    }
+
+    /// <summary>
+    /// Writes the major-type byte plus the shortest possible length/value
+    /// encoding (RFC 8949 §4.2.1 / §3).
+    /// </summary>
+    private static void WriteTypeAndLength(IBufferWriter<byte> buffer, byte major, ulong value)
+    {
+        // Values 0 to 23 fit in the initial byte itself; each later branch picks the smallest
+        // argument width that holds the value.
+        if (value < 24)
+        {
+            buffer.Write([(byte)(major | (byte)value)]);
+            return;
+        }
+
+        if (value < 0x100)
+        {
+            buffer.Write([(byte)(major | 24), (byte)value]);
+            return;
+        }
+
+        if (value < 0x10000)
+        {
+            // Arguments are written big-endian, as CBOR requires: 0x1234 becomes 0x19 0x12 0x34
+            // for an unsigned value.
+            var span = new byte[3];
+            span[0] = (byte)(major | 25);
+            span[1] = (byte)(value >> 8);
+            span[2] = (byte)value;
+            buffer.Write(span);
+            return;
+        }
+
+        if (value < 0x100000000UL)
+        {
+            var span = new byte[5];
+            span[0] = (byte)(major | 26);
+            span[1] = (byte)(value >> 24);
+            span[2] = (byte)(value >> 16);
+            span[3] = (byte)(value >> 8);
+            span[4] = (byte)value;
+            buffer.Write(span);
+            return;
+        }
+
+        {
+            // Anything at or above 2^32 takes the eight-byte form with additional info 27.
+            var span = new byte[9];
+            span[0] = (byte)(major | 27);
+            span[1] = (byte)(value >> 56);
+            span[2] = (byte)(value >> 48);
+            span[3] = (byte)(value >> 40);
+            span[4] = (byte)(value >> 32);
+            span[5] = (byte)(value >> 24);
+            span[6] = (byte)(value >> 16);
+            span[7] = (byte)(value >> 8);
+            span[8] = (byte)value;
+            buffer.Write(span);
+        }
+    }
+
+    /// <summary>Decoded scalar/container kinds accepted by the canonical parser.</summary>
+    internal enum ValueKind
+    {
+        Integer,
+        UnsignedInteger = Integer,
+        ByteString,
+        TextString,
+        Array,
+        Null,
+        Boolean,
+    }
+
+    /// <summary>
+    /// A decoded CBOR value constrained to the PKB data model. Only the kinds
+    /// the value objects emit are representable, so decoding a malformed item
+    /// can never yield a value the struct wire model could not itself produce.
+    /// </summary>
+    internal readonly struct Value
+    {
+        private readonly byte[] _bytes;
+        private readonly string _text;
+        private readonly Value[] _items;
+
+        /// <summary>
+        /// Only the field that matches Kind is set; the other reference fields stay null so that
+        /// their accessors deny.
+        /// </summary>
+        private Value(ValueKind kind, long integer, byte[] bytes, string text, Value[] items, bool boolean)
+        {
+            Kind = kind;
+            Integer = integer;
+            _bytes = bytes;
+            _text = text;
+            _items = items;
+            Boolean = boolean;
+        }
+
+        internal ValueKind Kind { get; }
+
+        internal long Integer { get; }
+
+        internal bool Boolean { get; }
+
+        /// <summary>
+        /// Reading a field that does not match Kind throws instead of returning null.
+        /// </summary>
+        internal byte[] Bytes => _bytes ?? throw new PayloadKeyDeniedException();
+
+        internal string Text => _text ?? throw new PayloadKeyDeniedException();
+
+        internal Value[] Items => _items ?? throw new PayloadKeyDeniedException();
+
+        internal static Value OfInteger(long value) =>
+            new(ValueKind.Integer, value, null, null, null, false);
+
+        internal static Value OfBytes(byte[] value) =>
+            new(ValueKind.ByteString, 0, value ?? throw new PayloadKeyDeniedException(), null, null, false);
+
+        internal static Value OfText(string value) =>
+            new(ValueKind.TextString, 0, null, value ?? throw new PayloadKeyDeniedException(), null, false);
+
+        internal static Value OfArray(Value[] items) =>
+            new(ValueKind.Array, 0, null, null, items ?? throw new PayloadKeyDeniedException(), false);
+
+        internal static Value OfBoolean(bool value) =>
+            new(ValueKind.Boolean, 0, null, null, null, value);
+
+        internal static Value Null => new(ValueKind.Null, 0, null, null, null, false);
+    }
+
+    /// <summary>
+    /// Strict UTF-8 for decoded text strings: ill-formed sequences throw so
+    /// invalid UTF-8 is denied like any other non-canonical input rather than
+    /// silently U+FFFD-replaced into a wrong-but-valid value.
+    /// </summary>
+    private static readonly UTF8Encoding StrictUtf8 = new(encoderShouldEmitUTF8Identifier: false, throwOnInvalidBytes: true);
+
+    /// <summary>
+    /// Decodes exactly one canonical CBOR item and pins the RFC 8949 §4.2.1
+    /// deterministic-form rules forward:
+    /// <list type="bullet">
+    /// <item>shortest-form (preferred) integer and length encodings only —
+    /// overlong forms are denied;</item>
+    /// <item>floats, tags, and indefinite lengths are not part of the data model
+    /// and are denied;</item>
+    /// <item>positive integers above <see cref="long.MaxValue"/> are denied
+    /// rather than wrapped negative;</item>
+    /// <item>text strings must be strict UTF-8, so any value decoded here is one
+    /// the encoder could itself have produced.</item>
+    /// </list>
+    /// </summary>
+    internal static Value Parse(ReadOnlyMemory<byte> canonicalBody)
+    {
+        if (canonicalBody.Length == 0)
+        {
+            throw new PayloadKeyDeniedException();
+        }
+
+        ReadOnlySpan<byte> span = canonicalBody.Span;
+        int offset = 0;
+        Value value = ParseItem(span, ref offset, depth: 0);
+        // Trailing bytes after the single item are denied, so two different bodies can never
+        // decode to the same value.
+        if (offset != span.Length)
+        {
+            throw new PayloadKeyDeniedException();
+        }
+
+        return value;
+    }
+
+    private static Value ParseItem(ReadOnlySpan<byte> body, ref int offset, int depth)
+    {
+        // Pathological nesting is denied before it can drive unbounded
+        // recursion on an untrusted proof body.
+        if (depth > MaxDepth)
+        {
+            throw new PayloadKeyDeniedException();
+        }
+
+        if (offset >= body.Length)
+        {
+            throw new PayloadKeyDeniedException();
+        }
+
+        byte initial = body[offset++];
+        // The top three bits hold the major type, kept in shifted form so they compare against the
+        // Major constants directly.
+        byte major = (byte)(initial & 0xE0);
+        byte additional = (byte)(initial & 0x1F);
+
+        if (major == MajorUnsigned || major == MajorNegative)
+        {
+            ulong raw = ReadLength(body, ref offset, additional);
+            if (major == MajorUnsigned)
+            {
+                // Values above long.MaxValue are denied because the cast would wrap them to a
+                // negative number.
+                if (raw > long.MaxValue)
+                {
+                    throw new PayloadKeyDeniedException();
+                }
+
+                return Value.OfInteger(unchecked((long)raw));
+            }
+
+            // A negative integer n is encoded as major type 1 carrying |n| - 1
+            // (RFC 8949 §3.1), so decoding reverses that bijection.
+            if (raw > long.MaxValue)
+            {
+                throw new PayloadKeyDeniedException();
+            }
+
+            return Value.OfInteger(-1L - unchecked((long)raw));
+        }
+
+        if (major == MajorBytes || major == MajorText)
+        {
+            ulong length = ReadLength(body, ref offset, additional);
+            // The comparison is done in ulong, so a huge declared length cannot wrap to a small
+            // int before it is checked.
+            if (length > (ulong)(body.Length - offset))
+            {
+                throw new PayloadKeyDeniedException();
+            }
+
+            int count = unchecked((int)length);
+            ReadOnlySpan<byte> payload = body.Slice(offset, count);
+            offset += count;
+
+            if (major == MajorBytes)
+            {
+                return Value.OfBytes(payload.ToArray());
+            }
+
+            string text;
+            try
+            {
+                text = StrictUtf8.GetString(payload);
+            }
+            catch (DecoderFallbackException)
+            {
+                throw new PayloadKeyDeniedException();
+            }
+
+            // Further text checks happen in PkbValueReader; a rejected string fails the whole
+            // parse.
+            PkbValueReader.ValidateText(text);
+            return Value.OfText(text);
+        }
+
+        if (major == MajorArray)
+        {
+            ulong count = ReadLength(body, ref offset, additional);
+
+            // Denying oversized arrays stops a forged proof body with a bare
+            // length prefix from forcing a huge up-front allocation.
+            if (count > 512)
+            {
+                throw new PayloadKeyDeniedException();
+            }
+
+            Value[] items = new Value[(int)count];
+            for (int i = 0; i < items.Length; i++)
+            {
+                // The depth grows only through arrays, so at most MaxDepth + 1 array levels can
+                // nest.
+                items[i] = ParseItem(body, ref offset, depth + 1);
+            }
+
+            return Value.OfArray(items);
+        }
+
+        if (major == MajorSimple)
+        {
+            return additional switch
+            {
+                20 => Value.OfBoolean(false),
+                21 => Value.OfBoolean(true),
+                22 => Value.Null,
+
+                // Floats, undefined, and other simple values are outside the
+                // PKB data model: denied.
+                _ => throw new PayloadKeyDeniedException()
+            };
+        }
+
+        // Major type 6, tags, falls through to this denial.
+        throw new PayloadKeyDeniedException();
+    }
+
+    /// <summary>
+    /// Reads a length/value per §4.2.1 and denies additional-info values the
+    /// deterministic form never uses (28, 29, 30, and every indefinite form).
+    /// </summary>
+    private static ulong ReadLength(ReadOnlySpan<byte> body, ref int offset, byte additional)
+    {
+        if (additional < 24)
+        {
+            return additional;
+        }
+
+        switch (additional)
+        {
+            case 24:
+            {
+                Require(body, offset, 1);
+                byte value = body[offset];
+                offset += 1;
+
+                // Overlong: a 1-byte extension must carry a value that did not
+                // fit the inline additional info.
+                if (value < 24)
+                {
+                    throw new PayloadKeyDeniedException();
+                }
+
+                return value;
+            }
+
+            case 25:
+            {
+                Require(body, offset, 2);
+                ulong value = ((ulong)body[offset] << 8) | body[offset + 1];
+                offset += 2;
+                if (value < 0x100)
+                {
+                    throw new PayloadKeyDeniedException();
+                }
+
+                return value;
+            }
+
+            case 26:
+            {
+                Require(body, offset, 4);
+                ulong value = ((ulong)body[offset] << 24) | ((ulong)body[offset + 1] << 16)
+                    | ((ulong)body[offset + 2] << 8) | body[offset + 3];
+                offset += 4;
+                if (value < 0x10000)
+                {
+                    throw new PayloadKeyDeniedException();
+                }
+
+                return value;
+            }
+
+            case 27:
+            {
+                Require(body, offset, 8);
+                ulong value = ((ulong)body[offset] << 56) | ((ulong)body[offset + 1] << 48)
+                    | ((ulong)body[offset + 2] << 40) | ((ulong)body[offset + 3] << 32)
+                    | ((ulong)body[offset + 4] << 24) | ((ulong)body[offset + 5] << 16)
+                    | ((ulong)body[offset + 6] << 8) | body[offset + 7];
+                offset += 8;
+                if (value < 0x100000000UL)
+                {
+                    throw new PayloadKeyDeniedException();
+                }
+
+                return value;
+            }
+
+            default:
+                // 28, 29, 30 are reserved; 31 is the indefinite form Section
+                // 9.10 excludes from the proof-bound byte sequence.
+                throw new PayloadKeyDeniedException();
+        }
+    }
+
+    private static void Require(ReadOnlySpan<byte> body, int offset, int count)
+    {
+        // Written as a subtraction so that offset + count cannot overflow int.
+        if (count > body.Length - offset)
+        {
+            throw new PayloadKeyDeniedException();
+        }
+    }
+}
