@@ -1,11 +1,6 @@
 using System;
-using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
-using Microsoft.Extensions.Logging;
-using MongoDB.Driver;
-using MongoDB.Bson.Serialization.Attributes;
-using StackExchange.Redis;
 
 namespace TorroZo.PayloadKeyBoundary;
 

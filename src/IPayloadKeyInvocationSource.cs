@@ -1,10 +1,5 @@
 using System.Threading;
 using System.Threading.Tasks;
-using Microsoft.Extensions.Logging;
-using MongoDB.Driver;
-using MongoDB.Bson;
-using MongoDB.Bson.Serialization.Attributes;
-using StackExchange.Redis;
 
 namespace TorroZo.PayloadKeyBoundary;
 

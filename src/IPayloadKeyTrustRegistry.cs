@@ -1,9 +1,3 @@
-using Microsoft.Extensions.Logging;
-using MongoDB.Driver;
-using MongoDB.Bson;
-using MongoDB.Bson.Serialization.Attributes;
-using StackExchange.Redis;
-
 namespace TorroZo.PayloadKeyBoundary;
 
 /// <summary>

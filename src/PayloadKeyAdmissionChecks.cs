@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-
 namespace TorroZo.PayloadKeyBoundary;
 
 internal static class PayloadKeyAdmissionChecks

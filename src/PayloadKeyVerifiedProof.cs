@@ -1,6 +1,3 @@
-using System.Buffers;
-using System.Numerics;
-
 namespace TorroZo.PayloadKeyBoundary;
 
 public sealed record PkbPrincipal(string AuthorityNamespace, string ImmutableSubjectId)

@@ -1,11 +1,5 @@
 using System;
 using System.Linq;
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
-using Microsoft.Extensions.Logging;
-using MongoDB.Driver;
-using MongoDB.Bson;
-using MongoDB.Bson.Serialization.Attributes;
 using StackExchange.Redis;
 
 namespace TorroZo.PayloadKeyBoundary;

@@ -1,16 +1,10 @@
 namespace TorroZo.PayloadKeyBoundary;
 
 using System;
-using System.Buffers.Binary;
-using System.Collections.Immutable;
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
-using MongoDB.Bson;
 using MongoDB.Driver;
-using StackExchange.Redis;
 
 /// <summary>
 /// Fallback store used when the product is unlicensed or unconfigured: every operation that would
