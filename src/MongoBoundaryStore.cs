@@ -103,14 +103,14 @@ internal sealed class MongoBoundaryStore : BoundaryStoreBase
         settings.ConnectTimeout = TimeSpan.FromSeconds(3);
         var client = new MongoClient(settings);
         _db = client.GetDatabase(databaseName);
-        _lifecycle = _db.GetCollection<KekLifecycleRecord>("pkb_kek_lifecycle");
-        _material = _db.GetCollection<KekMaterialRecord>("pkb_kek_material");
-        _nonces = _db.GetCollection<WrapNonceRecord>("pkb_wrap_nonces");
-        _references = _db.GetCollection<KeyReferenceRecord>("pkb_key_references");
-        _rewraps = _db.GetCollection<RewrapOperationRecord>("pkb_rewrap_operations");
-        _grants = _db.GetCollection<RestorationGrantRecord>("pkb_restoration_grants");
-        _history = _db.GetCollection<TransitionHistoryRecord>("pkb_transition_history");
-        _counters = _db.GetCollection<CounterRecord>("pkb_counters");
+        _lifecycle = _db.GetCollection<KekLifecycleRecord>(CollectionNames.KekLifecycle);
+        _material = _db.GetCollection<KekMaterialRecord>(CollectionNames.KekMaterial);
+        _nonces = _db.GetCollection<WrapNonceRecord>(CollectionNames.WrapNonces);
+        _references = _db.GetCollection<KeyReferenceRecord>(CollectionNames.KeyReferences);
+        _rewraps = _db.GetCollection<RewrapOperationRecord>(CollectionNames.RewrapOperations);
+        _grants = _db.GetCollection<RestorationGrantRecord>(CollectionNames.RestorationGrants);
+        _history = _db.GetCollection<TransitionHistoryRecord>(CollectionNames.TransitionHistory);
+        _counters = _db.GetCollection<CounterRecord>(CollectionNames.Counters);
     }
 
     // certification fast-fail: a wrong URI must not hang at regular startup
@@ -118,14 +118,14 @@ internal sealed class MongoBoundaryStore : BoundaryStoreBase
     {
         var required = new[]
         {
-            "pkb_kek_lifecycle",
-            "pkb_kek_material",
-            "pkb_wrap_nonces",
-            "pkb_key_references",
-            "pkb_rewrap_operations",
-            "pkb_restoration_grants",
-            "pkb_transition_history",
-            "pkb_counters"
+            CollectionNames.KekLifecycle,
+            CollectionNames.KekMaterial,
+            CollectionNames.WrapNonces,
+            CollectionNames.KeyReferences,
+            CollectionNames.RewrapOperations,
+            CollectionNames.RestorationGrants,
+            CollectionNames.TransitionHistory,
+            CollectionNames.Counters
         };
         foreach (var name in required)
         {
@@ -140,22 +140,22 @@ internal sealed class MongoBoundaryStore : BoundaryStoreBase
             }
         }
         // distinct _id indexes are required for manual _id filters + per-doc CAS
-        await CreateIndexIfMissingAsync("pkb_wrap_nonces", Builders<WrapNonceRecord>.IndexKeys.Ascending(x => x.Id), unique: true, ct);
-        await CreateIndexIfMissingAsync("pkb_key_references", Builders<KeyReferenceRecord>.IndexKeys.Ascending(x => x.Id), unique: true, ct);
+        await CreateIndexIfMissingAsync(CollectionNames.WrapNonces, Builders<WrapNonceRecord>.IndexKeys.Ascending(x => x.Id), unique: true, ct);
+        await CreateIndexIfMissingAsync(CollectionNames.KeyReferences, Builders<KeyReferenceRecord>.IndexKeys.Ascending(x => x.Id), unique: true, ct);
         await CreateIndexIfMissingAsync(
-            "pkb_rewrap_operations", Builders<RewrapOperationRecord>.IndexKeys.Ascending(x => x.Id), unique: true, ct);
+            CollectionNames.RewrapOperations, Builders<RewrapOperationRecord>.IndexKeys.Ascending(x => x.Id), unique: true, ct);
         await CreateIndexIfMissingAsync(
-            "pkb_rewrap_operations",
+            CollectionNames.RewrapOperations,
             Builders<RewrapOperationRecord>.IndexKeys.Ascending(x => x.ScopeKey).Ascending(x => x.RewrapId),
             unique: true, ct);
-        await CreateIndexIfMissingAsync("pkb_restoration_grants", Builders<RestorationGrantRecord>.IndexKeys.Ascending(x => x.Id), unique: true, ct);
+        await CreateIndexIfMissingAsync(CollectionNames.RestorationGrants, Builders<RestorationGrantRecord>.IndexKeys.Ascending(x => x.Id), unique: true, ct);
         await CreateIndexIfMissingAsync(
-            "pkb_transition_history",
+            CollectionNames.TransitionHistory,
             Builders<TransitionHistoryRecord>.IndexKeys
                 .Ascending(x => x.ScopeKey).Ascending(x => x.KeyId).Ascending(x => x.KeyVersion).Ascending(x => x.Sequence),
             unique: true, ct);
         await CreateIndexIfMissingAsync(
-            "pkb_kek_lifecycle",
+            CollectionNames.KekLifecycle,
             Builders<KekLifecycleRecord>.IndexKeys.Ascending(x => x.ScopeKey).Ascending(x => x.KeyVersion),
             unique: false, ct);
     }

@@ -44,7 +44,7 @@ internal sealed class MongoAuditSink : IPayloadKeyAuditSink
         settings.ServerSelectionTimeout = TimeSpan.FromSeconds(3);
         settings.ConnectTimeout = TimeSpan.FromSeconds(3);
         var client = new MongoClient(settings);
-        _audit = client.GetDatabase(databaseName).GetCollection<BsonDocument>("pkb_audit");
+        _audit = client.GetDatabase(databaseName).GetCollection<BsonDocument>(CollectionNames.Audit);
     }
 
     /// <summary>
