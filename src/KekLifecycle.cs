@@ -15,7 +15,7 @@ internal sealed class KekLifecycleRecord
     /// <summary>
     /// New records start on this profile and in Provisioning unless the creator sets otherwise.
     /// </summary>
-    public string ProfileId { get; set; } = "PKB-WRAP-1";
+    public string ProfileId { get; set; } = PkbWrap1.ProfileId;
     public string State { get; set; } = "Provisioning";
     public byte[] SealNonce { get; set; } = Array.Empty<byte>();
     public byte[] SealTag { get; set; } = Array.Empty<byte>();

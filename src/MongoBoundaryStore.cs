@@ -198,8 +198,8 @@ internal sealed class MongoBoundaryStore : BoundaryStoreBase
 
     private (byte[] SealedPayload, byte[] Nonce, byte[] Tag) Seal(byte[] plaintext, byte[] aad)
     {
-        var nonce = RandomNumberGenerator.GetBytes(12);
-        var tag = new byte[16];
+        var nonce = RandomNumberGenerator.GetBytes(PkbWrap1.NonceSizeBytes);
+        var tag = new byte[PkbWrap1.TagSizeBytes];
         var sealed_ = new byte[plaintext.Length];
         // AES-GCM with a random 12-byte nonce and a 16-byte tag; the ciphertext has the same
         // length as the plaintext.
@@ -211,7 +211,7 @@ internal sealed class MongoBoundaryStore : BoundaryStoreBase
     private byte[] Unseal(byte[] sealedPayload, byte[] nonce, byte[] tag, byte[] aad)
     {
         var plaintext = new byte[sealedPayload.Length];
-        using var gcm = new AesGcm(_integrityKey, 16);
+        using var gcm = new AesGcm(_integrityKey, PkbWrap1.TagSizeBytes);
         gcm.Decrypt(nonce, sealedPayload, tag, plaintext, aad); // throws CryptographicException on tamper
         return plaintext;
     }
@@ -220,7 +220,7 @@ internal sealed class MongoBoundaryStore : BoundaryStoreBase
     {
         // canonical: scope + key identity + version; any identity swap fails the outer seal
         return Encoding.UTF8.GetBytes(string.Join(
-            (char)0x1f,
+            ScopeFieldSeparator,
             record.ScopeKey,
             record.KeyId,
             record.KeyVersion.ToString(System.Globalization.CultureInfo.InvariantCulture),
@@ -232,7 +232,7 @@ internal sealed class MongoBoundaryStore : BoundaryStoreBase
         // Both hashes are bound into the AAD, so editing PrevHashHex or EntryHashHex in the stored
         // row makes the outer seal fail.
         return Encoding.UTF8.GetBytes(string.Join(
-            (char)0x1f,
+            ScopeFieldSeparator,
             record.ScopeKey,
             record.KeyId,
             record.KeyVersion.ToString(System.Globalization.CultureInfo.InvariantCulture),
@@ -291,9 +291,9 @@ internal sealed class MongoBoundaryStore : BoundaryStoreBase
         var keyId = $"kek-{scopeKey}-v{version}";
 
         // generate KEK
-        var kek = RandomNumberGenerator.GetBytes(32);
-        var wrapNonce = RandomNumberGenerator.GetBytes(12);
-        var wrapTag = new byte[16];
+        var kek = RandomNumberGenerator.GetBytes(PkbWrap1.KeySizeBytes);
+        var wrapNonce = RandomNumberGenerator.GetBytes(PkbWrap1.NonceSizeBytes);
+        var wrapTag = new byte[PkbWrap1.TagSizeBytes];
         var wrappedKek = new byte[kek.Length];
         // The wrap AAD has the same layout as the material Id, so wrapped key bytes moved to
         // another scope, key or version fail to unwrap in LoadKekAsync.
@@ -411,7 +411,7 @@ internal sealed class MongoBoundaryStore : BoundaryStoreBase
         var kek = new byte[record.WrappedKek.Length];
         try
         {
-            using var gcm = new AesGcm(_kekWrapKey, 16);
+            using var gcm = new AesGcm(_kekWrapKey, PkbWrap1.TagSizeBytes);
             gcm.Decrypt(record.WrapNonce, record.WrappedKek, record.WrapTag, kek, aad);
             return kek;
         }
@@ -574,7 +574,7 @@ internal sealed class MongoBoundaryStore : BoundaryStoreBase
         string prevHash, string scopeKey, string keyId, long version, long seq,
         string fromState, string toState, string actorRef, string reason)
         => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(string.Join(
-                (char)0x1f,
+                ScopeFieldSeparator,
                 prevHash,
                 scopeKey,
                 keyId,
@@ -808,7 +808,7 @@ internal sealed class MongoBoundaryStore : BoundaryStoreBase
 
     public static string FingerprintOf(RestorationAuthorization a, string scopeKey)
         => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(string.Join(
-                (char)0x1f,
+                ScopeFieldSeparator,
                 scopeKey,
                 a.TargetKeyVersion.ToString(System.Globalization.CultureInfo.InvariantCulture),
                 a.IncidentOrChangeRef,

@@ -73,7 +73,7 @@ public sealed class PayloadKeyBoundary : IPayloadKeyBoundary, IAsyncDisposable
             logger.LogWarning("payload-key boundary initializing in NON-PRODUCTION deny-all state (master secret unavailable)");
             return CreateDenyAll(options, logger, auditSinkOverride);
         }
-        if (masterSecret.Length < 32)
+        if (masterSecret.Length < PkbWrap1.KeySizeBytes)
         {
             CryptographicOperations.ZeroMemory(masterSecret);
             if (options.IsProduction)
@@ -96,8 +96,8 @@ public sealed class PayloadKeyBoundary : IPayloadKeyBoundary, IAsyncDisposable
             return CreateDenyAll(options, logger, auditSinkOverride);
         }
 
-        byte[] kekWrapKey = PkbWrap1.DeriveSubkey(masterSecret, "TorroZo-PKB-KEK-v1");
-        byte[] integrityKey = PkbWrap1.DeriveSubkey(masterSecret, "TorroZo-PKB-Integrity-v1");
+        byte[] kekWrapKey = PkbWrap1.DeriveSubkey(masterSecret, PkbWrap1.KekDerivationLabel);
+        byte[] integrityKey = PkbWrap1.DeriveSubkey(masterSecret, PkbWrap1.IntegrityDerivationLabel);
         CryptographicOperations.ZeroMemory(masterSecret);
 
         MongoBoundaryStore store;
@@ -157,7 +157,7 @@ public sealed class PayloadKeyBoundary : IPayloadKeyBoundary, IAsyncDisposable
 
         boundary._initialized = true;
         logger.LogInformation("payload-key boundary initialized (consumer={Consumer} tier={Tier} profile={Profile})",
-            options.ConsumerIdentity, options.EnvironmentTier, "PKB-WRAP-1");
+            options.ConsumerIdentity, options.EnvironmentTier, PkbWrap1.ProfileId);
         return boundary;
     }
 
@@ -252,7 +252,7 @@ public sealed class PayloadKeyBoundary : IPayloadKeyBoundary, IAsyncDisposable
             (string keyId, long version) = await store.ProvisionOrResolveCurrentAsync(scope,
                 DateTimeOffset.UtcNow, token);
             await AuditAsync("provision-or-resolve", scope, keyId, version, "allowed", string.Empty, token);
-            return new KeyReference(keyId, version, "PKB-WRAP-1", KeyLifecycleState.Active);
+            return new KeyReference(keyId, version, PkbWrap1.ProfileId, KeyLifecycleState.Active);
         }
         catch (PayloadKeyDeniedException)
         {
@@ -281,8 +281,8 @@ public sealed class PayloadKeyBoundary : IPayloadKeyBoundary, IAsyncDisposable
             {
                 throw new PayloadKeyDeniedException();
             }
-            if (!string.Equals(key.ProfileId, "PKB-WRAP-1", StringComparison.Ordinal)
-                || !string.Equals(record.ProfileId, "PKB-WRAP-1", StringComparison.Ordinal))
+            if (!string.Equals(key.ProfileId, PkbWrap1.ProfileId, StringComparison.Ordinal)
+                || !string.Equals(record.ProfileId, PkbWrap1.ProfileId, StringComparison.Ordinal))
             {
                 throw new PayloadKeyDeniedException();
             }
@@ -315,7 +315,7 @@ public sealed class PayloadKeyBoundary : IPayloadKeyBoundary, IAsyncDisposable
             tag.CopyTo(combinedCiphertext, ciphertext.Length);
             CryptographicOperations.ZeroMemory(ciphertext);
             return new WrappedDek(combinedCiphertext, key.KeyId, key.KeyVersion,
-                "PKB-WRAP-1", nonce, wrapOperationId);
+                PkbWrap1.ProfileId, nonce, wrapOperationId);
         }
         catch (PayloadKeyDeniedException)
         {
@@ -345,9 +345,9 @@ public sealed class PayloadKeyBoundary : IPayloadKeyBoundary, IAsyncDisposable
             {
                 throw new PayloadKeyDeniedException();
             }
-            if (!string.Equals(key.ProfileId, "PKB-WRAP-1", StringComparison.Ordinal)
-                || !string.Equals(record.ProfileId, "PKB-WRAP-1", StringComparison.Ordinal)
-                || !string.Equals(wrapped.ProfileId, "PKB-WRAP-1", StringComparison.Ordinal))
+            if (!string.Equals(key.ProfileId, PkbWrap1.ProfileId, StringComparison.Ordinal)
+                || !string.Equals(record.ProfileId, PkbWrap1.ProfileId, StringComparison.Ordinal)
+                || !string.Equals(wrapped.ProfileId, PkbWrap1.ProfileId, StringComparison.Ordinal))
             {
                 throw new PayloadKeyDeniedException();
             }
@@ -366,12 +366,12 @@ public sealed class PayloadKeyBoundary : IPayloadKeyBoundary, IAsyncDisposable
             try
             {
                 byte[] combinedCiphertext = wrapped.Ciphertext.ToArray();
-                if (combinedCiphertext.Length < 16)
+                if (combinedCiphertext.Length < PkbWrap1.TagSizeBytes)
                 {
                     throw new PayloadKeyDeniedException();
                 }
-                byte[] tag = combinedCiphertext[^16..];
-                byte[] bodyCiphertext = combinedCiphertext[..^16];
+                byte[] tag = combinedCiphertext[^PkbWrap1.TagSizeBytes..];
+                byte[] bodyCiphertext = combinedCiphertext[..^PkbWrap1.TagSizeBytes];
                 plaintext = PkbWrap1.Unwrap(kek, bodyCiphertext, wrapped.Nonce, tag, aad);
             }
             finally
@@ -740,7 +740,7 @@ public sealed class PayloadKeyBoundary : IPayloadKeyBoundary, IAsyncDisposable
             (string keyId, long version) = await mongoStore.ProvisionNewVersionAsync(scopeKeyText,
                 DateTimeOffset.UtcNow, token);
             await AuditAsync("provision-new-version", scope, keyId, version, "allowed", string.Empty, token);
-            return new KeyReference(keyId, version, "PKB-WRAP-1", KeyLifecycleState.Active);
+            return new KeyReference(keyId, version, PkbWrap1.ProfileId, KeyLifecycleState.Active);
         }
         catch (PayloadKeyDeniedException)
         {
