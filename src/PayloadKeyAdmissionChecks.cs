@@ -8,10 +8,10 @@ internal static class PayloadKeyAdmissionChecks
     {
         var invocation = Verify(invocationProof, PayloadKeyProofKind.Invocation, PayloadKeyProofPayload.Invocation, request, registry, now);
         var invocationFields = invocation.Payload.Items;
-        var capability = PkbValueReader.Bytes(invocationFields, 0, 32);
+        var capability = PkbValueReader.Bytes(invocationFields, 0, Protocol.IdSize);
         PkbValueReader.Principal(invocationFields, 1, out var workload);
         PkbValueReader.Principal(invocationFields, 2, out var operation);
-        PkbValueReader.Bytes(invocationFields, 3, 32);
+        PkbValueReader.Bytes(invocationFields, 3, Protocol.DigestSize);
         // The binding digest covers the verified issuer plus invocation fields 0 to 3 in that
         // order, so a field moved from another issuer or position yields a different hash.
         var hash = PkbSignatures.Digest(PkbCanonicalCbor.EncodeArray(
@@ -30,8 +30,8 @@ internal static class PayloadKeyAdmissionChecks
         PkbValueReader.Text(consumerFields, 3);
         // Consumer and invocation must name the same 32-byte capability, workload and operation,
         // and the consumer must commit to the invocation's body digest.
-        if (!capability.SequenceEqual(PkbValueReader.Bytes(consumerFields, 0, 32)) || workload != consumerWorkload ||
-            operation != consumerOperation || !invocation.BodyDigest.SequenceEqual(PkbValueReader.Bytes(consumerFields, 4, 32)))
+        if (!capability.SequenceEqual(PkbValueReader.Bytes(consumerFields, 0, Protocol.IdSize)) || workload != consumerWorkload ||
+            operation != consumerOperation || !invocation.BodyDigest.SequenceEqual(PkbValueReader.Bytes(consumerFields, 4, Protocol.DigestSize)))
             throw new PayloadKeyDeniedException();
     }
 
@@ -42,7 +42,7 @@ internal static class PayloadKeyAdmissionChecks
         // Revisions may be zero but not negative, and the expected digest must be exactly 32 bytes
         // before any signature work is done.
         if (request?.StateRevision is not { } stateRevision || stateRevision < 0 ||
-            request.ExpectedDigest?.Length != 32 || expectedAuthorityRevision < 0)
+            request.ExpectedDigest?.Length != Protocol.DigestSize || expectedAuthorityRevision < 0)
             throw new PayloadKeyDeniedException();
 
         var verified = Verify(proof, PayloadKeyProofKind.Checkpoint, PayloadKeyProofPayload.Checkpoint, request, registry, now);
@@ -54,7 +54,7 @@ internal static class PayloadKeyAdmissionChecks
         if (PkbValueReader.Integer(fields[0]) <= 0 || checkpointTime > now || now - checkpointTime > verified.MaxAge ||
             verified.MaxClockUncertainty > verified.MaxAge - (now - checkpointTime) ||
             PkbValueReader.Integer(fields[2]) != expectedAuthorityRevision || PkbValueReader.Integer(fields[3]) != stateRevision ||
-            !PkbValueReader.Bytes(fields, 4, 32).SequenceEqual(request.ExpectedDigest))
+            !PkbValueReader.Bytes(fields, 4, Protocol.DigestSize).SequenceEqual(request.ExpectedDigest))
             throw new PayloadKeyDeniedException();
     }
 
@@ -63,7 +63,7 @@ internal static class PayloadKeyAdmissionChecks
         PkbPrincipal expectedAppender, IPayloadKeyTrustRegistry registry, DateTimeOffset now)
     {
         // An empty floor string or a missing entry hash is denied here rather than compared later.
-        if (expected is null || expected.Sequence < 0 || expected.EntryHash?.Length != 32 ||
+        if (expected is null || expected.Sequence < 0 || expected.EntryHash?.Length != Protocol.DigestSize ||
             string.IsNullOrEmpty(expectedFloor) || expectedAppender is null)
             throw new PayloadKeyDeniedException();
 
@@ -84,14 +84,14 @@ internal static class PayloadKeyAdmissionChecks
         PkbPrincipal expectedWriter, IPayloadKeyTrustRegistry registry, DateTimeOffset now)
     {
         // The fence epoch must be strictly positive, while the authority revision may be zero.
-        if (request?.PendingId?.Length != 32 || expectedEpoch <= 0 || expectedAuthorityRevision < 0 || expectedWriter is null)
+        if (request?.PendingId?.Length != Protocol.IdSize || expectedEpoch <= 0 || expectedAuthorityRevision < 0 || expectedWriter is null)
             throw new PayloadKeyDeniedException();
         var verified = Verify(proof, PayloadKeyProofKind.WriterFence, PayloadKeyProofPayload.WriterFence, request, registry, now);
         var fields = verified.Payload.Items;
         PkbValueReader.Principal(fields, 0, out var writer);
         // The writer fence must still be live: a fence whose expiry is at or before now is denied.
         if (writer != expectedWriter || PkbValueReader.Integer(fields[2]) != expectedEpoch ||
-            !PkbValueReader.Bytes(fields, 4, 32).SequenceEqual(request.PendingId) ||
+            !PkbValueReader.Bytes(fields, 4, Protocol.IdSize).SequenceEqual(request.PendingId) ||
             PkbValueReader.Integer(fields[5]) != expectedAuthorityRevision || Protocol.Time(fields[6]) <= now)
             throw new PayloadKeyDeniedException();
     }
@@ -103,7 +103,7 @@ internal static class PayloadKeyAdmissionChecks
         // Every proof kind is refused unless the request has targets, a 32-byte invocation binding
         // and a registry; the binding is later dereferenced with "!" on the strength of this
         // check.
-        if (request?.Targets is null || request.InvocationBinding?.Length != 32 || registry is null)
+        if (request?.Targets is null || request.InvocationBinding?.Length != Protocol.DigestSize || registry is null)
             throw new PayloadKeyDeniedException();
         return PayloadKeyVerifiedProof.Verify(
             new SignedProof(proof.CanonicalBody.ToArray(), proof.Signature.ToArray()), kind, schema, request, registry, now);
@@ -164,7 +164,7 @@ internal sealed record PayloadKeyAdmission(
                 .OrderBy(proof =>
                 {
                     var value = PkbCanonicalCbor.Parse(proof.CanonicalBody);
-                    var fields = PkbValueReader.Array(value, 19);
+                    var fields = PkbValueReader.Array(value, PayloadKeyVerifiedProof.CommonFieldCount);
                     // Sorting is by the text in field 1 of the 19-element body array, compared
                     // ordinally, so the order is fixed whatever the admission flags were.
                     return PkbValueReader.Text(fields, 1);

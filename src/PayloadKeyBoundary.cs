@@ -203,7 +203,7 @@ public sealed class PayloadKeyBoundary : IPayloadKeyBoundary, IAsyncDisposable
             try
             {
                 byte[] decoded = Convert.FromBase64String(secretText);
-                if (decoded.Length >= 32)
+                if (decoded.Length >= PkbWrap1.KeySizeBytes)
                 {
                     return decoded;
                 }

@@ -152,11 +152,11 @@ public sealed record PhaseRequest(PayloadKeyPhase Phase, string Audience, string
         // InvocationBinding may be null only in the Discovery phase; in every other phase it must
         // be present and exactly 32 bytes, so a non-discovery request cannot be encoded without a
         // binding.
-        _ = Scope is null || Targets is null || OperationId?.Length != 32 || PhaseNonce?.Length != 32 ||
-            ArgsDigest?.Length != 32 || StateRevision is < 0L ||
-            (InvocationBinding is null ? Phase != PayloadKeyPhase.Discover : InvocationBinding.Length != 32) ||
-            PendingId is not null && PendingId.Length != 32 ||
-            ExpectedDigest is not null && ExpectedDigest.Length != 32
+        _ = Scope is null || Targets is null || OperationId?.Length != Protocol.IdSize || PhaseNonce?.Length != Protocol.IdSize ||
+            ArgsDigest?.Length != Protocol.DigestSize || StateRevision is < 0L ||
+            (InvocationBinding is null ? Phase != PayloadKeyPhase.Discover : InvocationBinding.Length != Protocol.DigestSize) ||
+            PendingId is not null && PendingId.Length != Protocol.IdSize ||
+            ExpectedDigest is not null && ExpectedDigest.Length != Protocol.DigestSize
             ? throw new PayloadKeyDeniedException()
             : byte.MinValue;
 

@@ -97,13 +97,13 @@ public sealed record OrderedCommand(
         foreach (var proof in Proofs)
         {
             var body = proof.CanonicalBody.ToArray();
-            var values = PkbValueReader.Array(PkbCanonicalCbor.Parse(body), 19);
+            var values = PkbValueReader.Array(PkbCanonicalCbor.Parse(body), PayloadKeyVerifiedProof.CommonFieldCount);
             var kindName = PkbValueReader.Text(values, 1);
             // Each proof must carry the expected version text at index 0 and a kind name that
             // round-trips exactly through the enum, so numeric or differently cased names are
             // rejected. Kind names must rise strictly in ordinal order, which also rejects a
             // second proof of the same kind.
-            if (PkbValueReader.Text(values, 0) != "TorroZo.PKB2.CV1.1" ||
+            if (PkbValueReader.Text(values, 0) != PayloadKeyVerifiedProof.ProtocolTag ||
                 !Enum.TryParse<PayloadKeyProofKind>(kindName, out var proofKind) ||
                 !Enum.IsDefined(proofKind) ||
                 kindName != proofKind.ToString() ||

@@ -124,7 +124,7 @@ internal sealed class PayloadKeyVerifiedProof
         // The role check compares the caller's schema with the role for the proof's kind.
         // Continuity and AuditAck share ExternalAuditAuthority, and OrderedReceipt and
         // ReleaseDecision share ResourceAuthority, so those schema pairs pass this check together.
-        if (!String.Equals("ES256", rule.Algorithm, StringComparison.Ordinal) || !String.Equals(PayloadKeyIssuerRole.ForKind(kind), schema.Role, StringComparison.Ordinal)) throw new PayloadKeyDeniedException();
+        if (!String.Equals(PkbSignatures.PinnedAlgorithm, rule.Algorithm, StringComparison.Ordinal) || !String.Equals(PayloadKeyIssuerRole.ForKind(kind), schema.Role, StringComparison.Ordinal)) throw new PayloadKeyDeniedException();
         // The key's window includes both ends: now equal to NotBefore or to ExpiresAt is accepted.
         if (now < rule.NotBefore || now > rule.ExpiresAt) throw new PayloadKeyDeniedException();
         // The signature covers the raw received body bytes, not a re-encoding of the parsed
