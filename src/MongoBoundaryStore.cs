@@ -200,12 +200,12 @@ internal sealed class MongoBoundaryStore : BoundaryStoreBase
     {
         var nonce = RandomNumberGenerator.GetBytes(PkbWrap1.NonceSizeBytes);
         var tag = new byte[PkbWrap1.TagSizeBytes];
-        var sealed_ = new byte[plaintext.Length];
+        var sealedPayload = new byte[plaintext.Length];
         // AES-GCM with a random 12-byte nonce and a 16-byte tag; the ciphertext has the same
         // length as the plaintext.
         using var gcm = new AesGcm(_integrityKey, tag.Length);
-        gcm.Encrypt(nonce, plaintext, sealed_, tag, aad);
-        return (sealed_, nonce, tag);
+        gcm.Encrypt(nonce, plaintext, sealedPayload, tag, aad);
+        return (sealedPayload, nonce, tag);
     }
 
     private byte[] Unseal(byte[] sealedPayload, byte[] nonce, byte[] tag, byte[] aad)

@@ -198,7 +198,7 @@ internal static class PkbValueReader
     internal static PayloadKeyScope Scope(PkbCanonicalCbor.Value arrayValue, int index)
         => Scope(arrayValue.Items, index);
     internal static PayloadKeyScope Scope(PkbCanonicalCbor.Value[] items, int index)
-    { var scope = Array(items[index], 5); Text(scope, 0, out var tenant); Text(scope, 1, out var purpose); Text(scope, 2, out var pseudonym); Text(scope, 3, out var key); Text(scope, 4, out var scheme); return new PayloadKeyScope(tenant, purpose, pseudonym, key, scheme); }
+    { var scope = Array(items[index], 5); Text(scope, 0, out var tenant); Text(scope, 1, out var application); Text(scope, 2, out var @namespace); Text(scope, 3, out var mode); Text(scope, 4, out var region); return new PayloadKeyScope(tenant, application, @namespace, mode, region); }
     /// <summary>
     /// The anchor is [streamId, sequence, 32-byte digest]. A negative sequence is denied, but only
     /// after all three items have passed their type checks.
