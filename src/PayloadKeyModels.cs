@@ -88,14 +88,14 @@ public sealed record PayloadKeyTargets
             return Discovery();
         }
 
-        // Slot revision and candidate version must be CBOR unsigned integers; Absent then also
-        // rejects a zero version and a blank key id.
+        // Slot revision and candidate version must be CBOR integers; Absent then rejects a negative
+        // revision, a version below 1 and a blank key id.
         if (items is
             [
                 { Kind: PkbCanonicalCbor.ValueKind.TextString, Text: "Absent" },
-                { Kind: PkbCanonicalCbor.ValueKind.UnsignedInteger } slotRevisionValue,
+                { Kind: PkbCanonicalCbor.ValueKind.Integer } slotRevisionValue,
                 { Kind: PkbCanonicalCbor.ValueKind.TextString } candidateKeyIdValue,
-                { Kind: PkbCanonicalCbor.ValueKind.UnsignedInteger } candidateVersionValue,
+                { Kind: PkbCanonicalCbor.ValueKind.Integer } candidateVersionValue,
             ])
         {
             return Absent(slotRevisionValue.Integer, candidateKeyIdValue.Text,
@@ -116,11 +116,11 @@ public sealed record PayloadKeyTargets
             for (var i = 0; i < children.Length; i++)
             {
                 var child = children[i].Items;
-                // Each target must be a two-element array of key id text and an unsigned version;
+                // Each target must be a two-element array of key id text and an integer version;
                 // anything else, including extra elements, is denied.
                 if (children[i].Kind != PkbCanonicalCbor.ValueKind.Array || child.Length != 2 ||
                     child[0].Kind != PkbCanonicalCbor.ValueKind.TextString ||
-                    child[1].Kind != PkbCanonicalCbor.ValueKind.UnsignedInteger)
+                    child[1].Kind != PkbCanonicalCbor.ValueKind.Integer)
                 {
                     throw new PayloadKeyDeniedException();
                 }

@@ -231,7 +231,6 @@ internal static class PkbCanonicalCbor
     internal enum ValueKind
     {
         Integer,
-        UnsignedInteger = Integer,
         ByteString,
         TextString,
         Array,
