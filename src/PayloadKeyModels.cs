@@ -144,21 +144,19 @@ public sealed record PhaseRequest(PayloadKeyPhase Phase, string Audience, string
     {
         // Phase and Action are written by name, so an undefined enum value would produce text no
         // decoder expects; it is denied here instead.
-        _ = Enum.IsDefined(Phase) ? byte.MinValue :
-            throw new PayloadKeyDeniedException();
-        _ = Enum.IsDefined(Action)
-            ? byte.MinValue
-            : throw new PayloadKeyDeniedException();
+        if (!Enum.IsDefined(Phase)) { throw new PayloadKeyDeniedException(); }
+        if (!Enum.IsDefined(Action)) { throw new PayloadKeyDeniedException(); }
         // InvocationBinding may be null only in the Discovery phase; in every other phase it must
         // be present and exactly 32 bytes, so a non-discovery request cannot be encoded without a
         // binding.
-        _ = Scope is null || Targets is null || OperationId?.Length != Protocol.IdSize || PhaseNonce?.Length != Protocol.IdSize ||
+        if (Scope is null || Targets is null || OperationId?.Length != Protocol.IdSize || PhaseNonce?.Length != Protocol.IdSize ||
             ArgsDigest?.Length != Protocol.DigestSize || StateRevision is < 0L ||
             (InvocationBinding is null ? Phase != PayloadKeyPhase.Discover : InvocationBinding.Length != Protocol.DigestSize) ||
             PendingId is not null && PendingId.Length != Protocol.IdSize ||
-            ExpectedDigest is not null && ExpectedDigest.Length != Protocol.DigestSize
-            ? throw new PayloadKeyDeniedException()
-            : byte.MinValue;
+            ExpectedDigest is not null && ExpectedDigest.Length != Protocol.DigestSize)
+        {
+            throw new PayloadKeyDeniedException();
+        }
 
         // Field order is part of the canonical form: reordering, adding or dropping an element
         // changes the bytes every bound or verified request depends on, and absent optionals are
