@@ -82,7 +82,7 @@ internal sealed class MongoBoundaryStore : BoundaryStoreBase
         string databaseName,
         byte[] integrityKey,
         byte[] kekWrapKey,
-        Microsoft.Extensions.Logging.ILogger logger)
+        ILogger logger)
         : base(logger)
     {
         if (string.IsNullOrWhiteSpace(connectionString))
@@ -272,7 +272,7 @@ internal sealed class MongoBoundaryStore : BoundaryStoreBase
             Builders<KekLifecycleRecord>.Filter.Eq(x => x.ScopeKey, scopeKey),
             Builders<KekLifecycleRecord>.Filter.Eq(x => x.State, KeyLifecycleState.Active.ToString()));
         // When several versions are Active, the highest KeyVersion is returned.
-        var current = await _lifecycle.Find(filter).SortByDescending(x => (x.KeyVersion)).FirstOrDefaultAsync(ct);
+        var current = await _lifecycle.Find(filter).SortByDescending(x => x.KeyVersion).FirstOrDefaultAsync(ct);
         if (current != null)
         {
             VerifyLifecycleSeal(current);

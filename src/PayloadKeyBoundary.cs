@@ -188,7 +188,7 @@ public sealed class PayloadKeyBoundary : IPayloadKeyBoundary, IAsyncDisposable
     {
         if (!string.IsNullOrWhiteSpace(options.StoreId))
         {
-            return options.StoreId!;
+            return options.StoreId;
         }
         string basis = options.MongoDatabase ?? string.Empty;
         return string.IsNullOrWhiteSpace(basis)
@@ -246,7 +246,6 @@ public sealed class PayloadKeyBoundary : IPayloadKeyBoundary, IAsyncDisposable
         scope.Validate();
         using CancellationTokenSource deadline = CancellationTokenSource.CreateLinkedTokenSource(ct);
         (BoundaryStoreBase store, CancellationToken token) = await EnsureOperationalAsync(deadline);
-        _ = MongoBoundaryStore.ScopeKeyOf(scope);
         try
         {
             (string keyId, long version) = await store.ProvisionOrResolveCurrentAsync(scope,
