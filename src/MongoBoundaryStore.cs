@@ -8,7 +8,7 @@ using System.Text;
 namespace TorroZo.PayloadKeyBoundary;
 
 /// <summary>
-/// MongoDB durable store for SEC-027. This store is NOT a security boundary: every KEK
+/// MongoDB durable store of the boundary. This store is NOT a security boundary: every KEK
 /// record is AES-GCM sealed with the caller-held integrity + KEK-wrap keys, every history
 /// entry carries the integrity outer seal plus a SHA-256 hash chain, and every replica
 /// authoritatively confirms before releasing a decrypt-capable state. Tamper
@@ -668,7 +668,7 @@ internal sealed class MongoBoundaryStore : BoundaryStoreBase
             throw new PayloadKeyDeniedException();
         }
         // TimeoutException / connection drops wrapped into PayloadKeyDeniedException by the
-        // base RunMapped; caller denies release but a possibly-inserted nonce stays
+        // boundary's catch; caller denies release but a possibly-inserted nonce stays
         // (insert-before-return is conservative)
     }
 
@@ -682,7 +682,7 @@ internal sealed class MongoBoundaryStore : BoundaryStoreBase
         var opId = operationId is { Length: > 0 } ? operationId : $"rw-{rewrapId}";
         var record = new RewrapOperationRecord
         {
-            // _id includes the scope segment: concurrent scopes count independently (cf. F#038)
+            // _id includes the scope segment: concurrent scopes count independently
             Id = $"{scopeKey}{ScopeFieldSeparator}{rewrapId}",
             ScopeKey = scopeKey,
             RewrapId = rewrapId,
@@ -744,7 +744,7 @@ internal sealed class MongoBoundaryStore : BoundaryStoreBase
             // deterministic _id by (lifecycle,version,objectRef): a released reference re-acquired
             // re-activates with a MONOTONIC version (strictly above the released record) rather
             // than insert a duplicate _id; caller remains responsible for key-identity/lifecycle
-            // revalidation (F#043 acquire/retirement race close)
+            // revalidation (acquire/retirement race close)
             record.RecordVersion = existing.RecordVersion + 1;
             record.ReleasedAtUtc = null;
             await _references.ReplaceOneAsync(
@@ -780,7 +780,7 @@ internal sealed class MongoBoundaryStore : BoundaryStoreBase
         var fingerprint = FingerprintOf(authorization, scopeKey);
         var record = new RestorationGrantRecord
         {
-            // scope + fingerprint in the id: one-use per scope+fingerprint (F#037); expiry
+            // scope + fingerprint in the id: one-use per scope+fingerprint; expiry
             // validated BEFORE the id exists, so only valid grants consume
             Id = $"{scopeKey}{ScopeFieldSeparator}{fingerprint}",
             ScopeKey = scopeKey,
@@ -802,7 +802,7 @@ internal sealed class MongoBoundaryStore : BoundaryStoreBase
         {
             throw new PayloadKeyDeniedException();
         }
-        // TimeoutException / connection wrapped by base RunMapped into PayloadKeyDeniedException;
+        // TimeoutException / connection wrapped by the boundary's catch into PayloadKeyDeniedException;
         // a possibly-inserted grant survives, consistent with refusing release on uncertain outcome
     }
 
@@ -876,8 +876,6 @@ internal sealed class MongoBoundaryStore : BoundaryStoreBase
                         var plain = Unseal(entry.SealedPayload, entry.SealNonce, entry.SealTag,
                             TransitionAad(entry));
                         var payload = BsonSerializer.Deserialize<BsonDocument>(plain);
-                        // the timestamp may be a string, a BSON DateTime or a nested document;
-                        // each is resolved to UTC
                         var timestampRaw = payload["TimestampUtc"];
                         // DateTimeOffset payloads may serialize in different shapes; each accepted
                         // form is normalized to UTC and anything else fails the entry.
