@@ -225,19 +225,19 @@ internal static class PkbValueReader
 }
 internal sealed class PayloadKeyProofPayload
 {
-    public static readonly PayloadKeyProofPayload Invocation = new("InvocationAuthenticator", 5);
-    public static readonly PayloadKeyProofPayload Consumer = new("ScopeAuthorizer", 5);
-    public static readonly PayloadKeyProofPayload Grant = new("IndependentGrantAuthority", 9);
-    public static readonly PayloadKeyProofPayload Delegation = new("DelegationAuthority", 7);
-    public static readonly PayloadKeyProofPayload CurrentStatus = new("OrderedStatusAuthority", 4);
-    public static readonly PayloadKeyProofPayload Checkpoint = new("IndependentCheckpointAuthority", 5);
-    public static readonly PayloadKeyProofPayload WriterFence = new("WriterAuthority", 7);
-    public static readonly PayloadKeyProofPayload Deletion = new("AuthoritativeEnvelopeStore", 5);
-    public static readonly PayloadKeyProofPayload Continuity = new("ExternalAuditAuthority", 3);
-    public static readonly PayloadKeyProofPayload AuditAck = new("ExternalAuditAuthority", 8);
-    public static readonly PayloadKeyProofPayload OrderedReceipt = new("ResourceAuthority", 11);
-    public static readonly PayloadKeyProofPayload ReleaseDecision = new("ResourceAuthority", 10);
-    public static readonly PayloadKeyProofPayload RecoveryDecision = new("RecoveryAuthority", 9);
+    public static readonly PayloadKeyProofPayload Invocation = new(PayloadKeyIssuerRole.InvocationAuthenticator, 5);
+    public static readonly PayloadKeyProofPayload Consumer = new(PayloadKeyIssuerRole.ScopeAuthorizer, 5);
+    public static readonly PayloadKeyProofPayload Grant = new(PayloadKeyIssuerRole.IndependentGrantAuthority, 9);
+    public static readonly PayloadKeyProofPayload Delegation = new(PayloadKeyIssuerRole.DelegationAuthority, 7);
+    public static readonly PayloadKeyProofPayload CurrentStatus = new(PayloadKeyIssuerRole.OrderedStatusAuthority, 4);
+    public static readonly PayloadKeyProofPayload Checkpoint = new(PayloadKeyIssuerRole.IndependentCheckpointAuthority, 5);
+    public static readonly PayloadKeyProofPayload WriterFence = new(PayloadKeyIssuerRole.WriterAuthority, 7);
+    public static readonly PayloadKeyProofPayload Deletion = new(PayloadKeyIssuerRole.AuthoritativeEnvelopeStore, 5);
+    public static readonly PayloadKeyProofPayload Continuity = new(PayloadKeyIssuerRole.ExternalAuditAuthority, 3);
+    public static readonly PayloadKeyProofPayload AuditAck = new(PayloadKeyIssuerRole.ExternalAuditAuthority, 8);
+    public static readonly PayloadKeyProofPayload OrderedReceipt = new(PayloadKeyIssuerRole.ResourceAuthority, 11);
+    public static readonly PayloadKeyProofPayload ReleaseDecision = new(PayloadKeyIssuerRole.ResourceAuthority, 10);
+    public static readonly PayloadKeyProofPayload RecoveryDecision = new(PayloadKeyIssuerRole.RecoveryAuthority, 9);
     private PayloadKeyProofPayload(string role, int fieldCount) { Role = role; FieldCount = fieldCount; }
     public string Role { get; }
     public int FieldCount { get; }
